@@ -1,0 +1,9 @@
+using UnityEngine; namespace AlreLio.Runtime { internal static class BeastmasterSkillVisuals { private static readonly BaseVisualBlueprint FeralBite = new BaseVisualBlueprint("attack_unarmed","Melee",0f,false,new BaseVisualLayer("beastmaster_jaw",BaseVisualAnchor.MeleeStrike,.8f)); private static readonly BaseVisualBlueprint PackCall = new BaseVisualBlueprint("inquire","Guardian",14f,false,new BaseVisualLayer("beastmaster_pack",BaseVisualAnchor.ForwardRush,1.4f),new BaseVisualLayer("beastmaster_pack",BaseVisualAnchor.ForwardRush,1.4f),new BaseVisualLayer("beastmaster_pack",BaseVisualAnchor.ForwardRush,1.4f)); public static bool TryGet(string id,out BaseVisualBlueprint blueprint){if(id=="hunter_beastmaster.1"){blueprint=FeralBite;return true;}if(id=="hunter_beastmaster.2"){blueprint=PackCall;return true;}blueprint=null;return false;} }
+    /// <summary>
+    /// Shrinks the jaw to 40% and tints it. Over 0.5 s its vertical scale then goes from 1.5x down
+    /// to 0.15x of that base, like a snap shut. Once t reaches 1 the scale stays clamped at 0.15.
+    /// </summary>
+    internal sealed class BeastmasterVisualPresentation:MonoBehaviour{private Vector3 _scale;private float _started;public static void Jaw(GameObject instance){RogueVisualPresentation.Tint(instance,new Color(.65f,.85f,1f,.6f),false);instance.transform.localScale*=.4f;BeastmasterVisualPresentation p=instance.AddComponent<BeastmasterVisualPresentation>();p._scale=instance.transform.localScale;p._started=Time.time;}private void Update(){float t=Mathf.Clamp01((Time.time-_started)/.5f);transform.localScale=Vector3.Scale(_scale,new Vector3(1f,Mathf.Lerp(1.5f,.15f,t),1f));}
+public static void Pack(GameObject instance){RogueVisualPresentation.Tint(instance,new Color(.55f,.8f,1f,.45f),true);instance.transform.localScale*=.6f;}
+}
+}

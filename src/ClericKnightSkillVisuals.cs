@@ -1,0 +1,8 @@
+using UnityEngine; namespace AlreLio.Runtime { internal static class ClericKnightSkillVisuals { private static readonly BaseVisualBlueprint Purify = new BaseVisualBlueprint("shield_fortify","ShieldCast",0f,false,new BaseVisualLayer("cleric_purify",BaseVisualAnchor.MeleeStrike,1.5f)); private static readonly BaseVisualBlueprint DivineGrace = new BaseVisualBlueprint("attack_sledge","HammerSlam",0f,false,new BaseVisualLayer("cleric_heal",BaseVisualAnchor.Body,3f),new BaseVisualLayer("cleric_stars",BaseVisualAnchor.Body,3f)); public static bool TryGet(string id,out BaseVisualBlueprint blueprint){if(id=="paladin_clericknight.1"){blueprint=Purify;return true;}if(id=="paladin_clericknight.2"){blueprint=DivineGrace;return true;}blueprint=null;return false;} }
+    /// <summary>
+    /// Each particle system is stopped and cleared before it is reconfigured, then restarted. Local
+    /// simulation space keeps the stars on a 2.5 m hemisphere around the effect as the player
+    /// moves, emitting at 40 per second.
+    /// </summary>
+    internal static class ClericKnightVisualPresentation { public static void Stars(GameObject instance){RogueVisualPresentation.Tint(instance,new Color(1f,.95f,.7f,.9f),true);foreach(ParticleSystem p in instance.GetComponentsInChildren<ParticleSystem>(true)){p.Stop(false,ParticleSystemStopBehavior.StopEmittingAndClear);var m=p.main;m.simulationSpace=ParticleSystemSimulationSpace.Local;m.startSpeed=.1f;m.startLifetime=1f;var s=p.shape;s.enabled=true;s.shapeType=ParticleSystemShapeType.Hemisphere;s.radius=2.5f;s.radiusThickness=0f;s.rotation=new Vector3(-90f,0,0);var e=p.emission;e.rateOverTime=40f;p.Play(false);}}}
+}

@@ -12,7 +12,7 @@ namespace AlreLio.Compatibility;
 /// </summary>
 internal static class BetterUiCompatibility
 {
-    internal const string PluginGuid = "com.example.valheim.betterui";
+    internal const string PluginGuid = "com.mikesmithdev.valheim.betterui";
     internal static readonly bool IsLoaded;
 
     /// <summary>

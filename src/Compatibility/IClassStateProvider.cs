@@ -2,6 +2,15 @@ using System.Reflection;
 
 namespace AlreLio.Compatibility;
 
+/// <summary>
+/// Reads class state for a player; TryRead returns false when no state is available.
+/// </summary>
+public interface IClassStateProvider
+{
+    bool TryRead(Player player, out ClassState state);
+    bool IsClassMenuOpen { get; }
+}
+
 public readonly struct ClassState(string @class, string branch, int rank, string family = "")
 {
     public string Class { get; } = @class;

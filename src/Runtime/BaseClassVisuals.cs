@@ -6,18 +6,6 @@ using UnityEngine;
 
 namespace AlreLio.Runtime
 {
-    internal enum BaseVisualAnchor
-    {
-        Eye,
-        Body,
-        Impact,
-        Feet,
-        Weapon,
-        Destination,
-        CastStart,
-        ScreenEdges
-    }
-
     /// <summary>
     /// One effect prefab with its anchor and lifetime in seconds, 3 by default.
     /// </summary>

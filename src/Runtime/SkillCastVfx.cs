@@ -228,7 +228,7 @@ namespace AlreLio.Runtime
             // Kinds with no recipe return here, and that also skips the custom release effect on
             // the next line.
             var kind=VisualKind(skill);if(!_effectsEnabled.Value||_intensity.Value<=0||!Recipes.TryGetValue(kind,out var stages))return;
-            bool projectile=IsProjectile(skill);var customAnchor=skill.Role==SkillRole.Defense?SkillVfxAnchor.RightHand:projectile?SkillVfxAnchor.Projectile:SkillVfxAnchor.RightHand;_customVfx.SpawnForSkill(message.SkillId,message.Player,customAnchor,message.Position,message.Rotation,5f,_speeds[skill.Id].Value,skill.Family);
+            bool projectile=IsProjectile(skill);var customAnchor=skill.Role==SkillRole.Defense?SkillVfxAnchor.RightHand:projectile?SkillVfxAnchor.EyeLaunch:SkillVfxAnchor.RightHand;_customVfx.SpawnForSkill(message.SkillId,message.Player,customAnchor,message.Position,message.Rotation,5f,_speeds[skill.Id].Value,skill.Family);
             // Below 0.5 intensity only the first stage of each recipe is queued. For example, at
             // 0.4 the Smoke recipe queues only "smoke" and never "poison_cloud". Intensity 0 has
             // already returned at the check above.
@@ -525,7 +525,7 @@ namespace AlreLio.Runtime
         /// </summary>
         private static BaseSkillKind VisualKind(ActiveSkill skill)=>skill is BaseClassSkill baseSkill?(baseSkill.Kind==BaseSkillKind.Shockwave||baseSkill.Kind==BaseSkillKind.FanOfKnives?BaseSkillKind.Cleave:baseSkill.Kind==BaseSkillKind.ElementalNova?BaseSkillKind.Bolt:baseSkill.Kind==BaseSkillKind.Volley?BaseSkillKind.Shot:baseSkill.Kind==BaseSkillKind.RadiantBurst?BaseSkillKind.Shield:baseSkill.Kind==BaseSkillKind.Dash?BaseSkillKind.Trail:baseSkill.Kind==BaseSkillKind.Evasion?BaseSkillKind.Brace:baseSkill.Kind):
             skill.Role==SkillRole.Defense?BaseSkillKind.Ward:skill.Role==SkillRole.Utility?BaseSkillKind.Trail:
-            skill is TieredArchetypeSkill tiered?(tiered.Pattern==ArchetypeAttackPattern.Single||tiered.Pattern==ArchetypeAttackPattern.Volley?BaseSkillKind.Shot:BaseSkillKind.Cleave):
+            skill is TieredArchetypeSkill tiered?(tiered.Pattern==ArchetypeAttackPattern.Projectile||tiered.Pattern==ArchetypeAttackPattern.TripleVolley?BaseSkillKind.Shot:BaseSkillKind.Cleave):
             skill.Definition.DamageType==SkillDamageType.Pierce?BaseSkillKind.Shot:skill.Definition.DamageType==SkillDamageType.Fire||skill.Definition.DamageType==SkillDamageType.Frost||skill.Definition.DamageType==SkillDamageType.Lightning?BaseSkillKind.Bolt:skill.Definition.DamageType==SkillDamageType.Blunt?BaseSkillKind.Shield:BaseSkillKind.Cleave;
 
         /// <summary>

@@ -30,7 +30,7 @@ namespace AlreLio.Runtime
         public static bool IsProjectile(SkillRole role, string mechanic)
         {
             // Only primary attacks with a projectile-type mechanic count as projectiles.
-            return role == SkillRole.PrimaryAttack &&
+            return role == SkillRole.Attack &&
                 (mechanic == "Bolt" || mechanic == "Shot" || mechanic == "Volley" ||
                  mechanic == "Projectile" || mechanic == "TripleVolley");
         }

@@ -56,7 +56,7 @@ namespace AlreLio.Skills
             _slot = slot;
             _kind = kind;
             _description = description;
-            SkillRole role = slot <= 2 ? SkillRole.Attack : slot == 3 ? SkillRole.Defense : SkillRole.Agility;
+            SkillRole role = slot <= 2 ? SkillRole.Attack : slot == 3 ? SkillRole.Defense : SkillRole.Utility;
             string order = slot == 1 ? "attack.active1" : slot == 2 ? "attack.active3" : slot == 3 ? "defense.active2" : "agility.active4";
             _definition = new SkillDefinition(id, family, role, AwakeningTier.Base, DamageType(kind),
                 order, 1, "", false, kind.ToString());

@@ -336,7 +336,7 @@ namespace AlreLio.Skills
             foreach (var skill in _ordered)
             {
                 var node = model.Nodes.FirstOrDefault(candidate => candidate.Id == skill.Definition.UnlockNodeId);
-                var expectedBranch = skill.Role == SkillRole.Defense ? TreeBranch.Survival : skill.Role == SkillRole.Utility ? TreeBranch.Utility : TreeBranch.Offense;
+                var expectedBranch = skill.Role == SkillRole.Defense ? TreeBranch.Defense : skill.Role == SkillRole.Utility ? TreeBranch.Agility : TreeBranch.Attack;
                 if (node == null || node.Kind != TreeNodeKind.Active || node.MaxRank != 1 || node.Branch != expectedBranch || node.MinimumTier != skill.Tier)
                     throw new InvalidOperationException("Active skill must bind to a distinct single-purchase node in its role/tier column: " + skill.Id);
             }

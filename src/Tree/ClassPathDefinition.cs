@@ -1,5 +1,4 @@
 using System; 
-using AlreLio.Effects; 
 namespace AlreLio.Tree 
 {
  public sealed class ClassPathDefinition

@@ -98,16 +98,16 @@ internal sealed class MmoSkillMenu : IDisposable {
     private static void AfterNavigationInit() {
         // The HUD is hidden while the skill panel or the class menu is open. This covers
         // navigation that is rebuilt while either one is showing.
-        _current?.AttachSafely(); _current?._hud.SetHidden(_current.IsOpen || _current._classes.IsClassMenuOpen, _current._panel, attach: true);
+        _current?.AttachSafely(); _current?._hud.SetHidden(_current.IsOpen || _current._classes.IsClassMenuOpen, _current._panel, refresh: true);
     }
     private static void AfterAltarOpen() {
         // Opening the altar may change the class, so the tree is rebuilt first and the HUD is
         // hidden afterward.
         AfterAwakeningCompleted();
-        _current?._hud.SetHidden(true, _current._panel, attach: true);
+        _current?._hud.SetHidden(true, _current._panel, refresh: true);
     }
     private static void AfterAltarClose() {
-        _current?._hud.SetHidden(_current.IsOpen, _current._panel, attach: false);
+        _current?._hud.SetHidden(_current.IsOpen, _current._panel, refresh: false);
     }
     private static void AfterAwakeningCompleted() {
         try { _current?.RebuildSkillTree(); }
@@ -240,7 +240,7 @@ internal sealed class MmoSkillMenu : IDisposable {
     }
     private void ApplyCompatibility() {
         if (_panel == null) return;
-        BetterUiCompatibility.ApplyCanvas(_panel, keyboardCaptureRequired: true);
+        BetterUiCompatibility.ApplyCanvas(_panel, interactive: true);
         BetterUiCompatibility.FitToScreen((RectTransform)_panel.transform);
     }
     private void Refresh() { ApplyCompatibility(); _treeView?.Tick(); }

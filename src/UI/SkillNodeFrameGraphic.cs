@@ -5,7 +5,6 @@ UnityEngine; using UnityEngine.UI; using AssetBundle=UnityEngine.AssetBundle; us
 UnityEngine.SceneManagement; using HarmonyLib; using AlreLio.Skills; using
 AlreLio.Tree; using AlreLio.Runtime;
 using AlreLio.Compatibility;
-using AlreLio.Core;
 
 namespace AlreLio.UI {
  /// <summary>

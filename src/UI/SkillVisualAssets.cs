@@ -5,6 +5,7 @@ using BepInEx;
 using AlreLio.Skills;
 using UnityEngine; 
 using UnityEngine.UI; 
+using Object = UnityEngine.Object;
 namespace AlreLio.UI 
 {
 internal static class SkillVisualAssets 

@@ -94,13 +94,14 @@ public class Character : MonoBehaviour, IDestructible
 
 public class Humanoid : Character
 {
-    public Inventory m_inventory = new Inventory();
+    public Inventory m_inventory;
     public ItemDrop.ItemData m_rightItem, m_leftItem, m_ammoItem;
     public ItemDrop.ItemData m_unarmedWeapon;
     protected Attack m_currentAttack;
     protected float m_attackUntil;
     protected bool m_blocking;
 
+    protected override void Awake() { base.Awake(); m_inventory = new Inventory(); }
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetCurrentWeapon() =>
         m_rightItem != null && m_rightItem.IsWeapon() ? m_rightItem : m_leftItem != null && m_leftItem.IsWeapon() ? m_leftItem : m_unarmedWeapon;

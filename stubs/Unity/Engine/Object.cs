@@ -127,6 +127,13 @@ namespace UnityEngine
                     foreach (var item in list) copy.Add(item != null && map.TryGetValue(item, out var m) ? m : item);
                     value = copy;
                 }
+                else if (value != null && !(value is Object) && !(value is string) && value.GetType().IsClass && value.GetType().IsSerializable && !(value is Delegate) && !(value is Array))
+                {
+                    var copy = Activator.CreateInstance(value.GetType(), true);
+                    map[value] = copy;
+                    CopyFields(value, copy, map);
+                    value = copy;
+                }
                 else if (value is Array array && !field.FieldType.IsPrimitive)
                 {
                     var copy = (Array)array.Clone();

@@ -141,12 +141,12 @@ namespace Example
             {
                 var rect = canvas.GetComponent<RectTransform>()?.rect.size ?? Vector2.zero;
                 Console.WriteLine($"[screen] canvas {canvas.name} order {canvas.sortingOrder}{(canvas.overrideSorting ? " override" : "")} size {rect.x:0}x{rect.y:0}");
-                foreach (var graphic in canvas.GetComponentsInChildren<Graphic>())
+                foreach (Transform child in canvas.transform) if (child.gameObject.activeSelf && child.GetComponent<Canvas>() == null) Console.WriteLine("  panel " + child.name);
+                foreach (var t in canvas.GetComponentsInChildren<Transform>())
                 {
-                    if (graphic.GetComponentInParent<Canvas>() != canvas || Hidden(graphic)) continue;
-                    if (graphic is Text text && text.text.Trim().Length > 0) Console.WriteLine("  text " + text.name + ": " + text.text.Replace("\n", " / "));
-                    var button = graphic.GetComponent<Button>();
-                    if (button != null && button.targetGraphic == graphic) Console.WriteLine("  button " + button.name);
+                    if (t.GetComponentInParent<Canvas>() != canvas || Hidden(t)) continue;
+                    if (t.GetComponent<Button>() != null) Console.WriteLine("  button " + t.name);
+                    if (t.GetComponent<Text>() is Text text && text.enabled && text.text.Trim().Length > 0) Console.WriteLine("  text " + t.name + ": " + text.text.Replace("\n", " / "));
                 }
             }
         }

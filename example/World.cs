@@ -157,7 +157,13 @@ namespace Example
             return go;
         }
 
-        private static readonly string[] Triggers = { "gpower", "dodge", "emote_stop", "attack_swords", "attack_spear", "attack_knives", "attack_sledge" };
+        /// <summary>The player animator's triggers: the cast code's and the weapons' (ItemTable) animations.</summary>
+        private static readonly string[] Triggers =
+        (
+            "attack_dualwield attack_knife_secondary attack_knives attack_mace_secondary attack_polearm_secondary attack_sledge attack_spear attack_swords " +
+            "attack_swords_secondary attack_unarmed bow_fire charge crouch dodge gpower inquire shield_down shield_fortify spear_throw sprint staff_cast " +
+            "staff_shield staff_slam staff_summon teleport emote_stop"
+        ).Split(' ');
 
         private GameObject PlayerPrefab()
         {

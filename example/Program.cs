@@ -79,6 +79,8 @@ namespace Example
                 case "look":
                     var hoverable = Target(w[1]).GetComponentInChildren<Hoverable>();
                     Console.WriteLine("[hover] " + hoverable.GetHoverName() + " | " + hoverable.GetHoverText().Replace("\n", " | "));
+                    foreach (var ps in Target(w[1]).GetComponentsInChildren<ParticleSystem>()) Console.WriteLine($"[look] particles {ps.name} {ps.main.startColor.color}");
+                    foreach (var light in Target(w[1]).GetComponentsInChildren<Light>()) Console.WriteLine($"[look] light {light.name} {light.color}");
                     break;
                 case "use":
                     var used = Target(w[1]).GetComponentInChildren<Interactable>().Interact(Local, false, false);
@@ -101,6 +103,13 @@ namespace Example
                 case "status": Status(); break;
                 case "peer":
                     if (w[1] == "join") { var p = _world.JoinPeer(); Console.WriteLine($"[peer] {p.GetPlayerName()} joined at {p.transform.position}"); }
+                    else if (w[1] == "zdo") (_world.OtherPlayer ?? throw new InvalidOperationException("no peer has joined")).GetComponent<ZNetView>().GetZDO().Set(w[2], Number(w[3]));
+                    else if (w[1] == "hit")
+                    {
+                        var striker = _world.OtherPlayer ?? throw new InvalidOperationException("no peer has joined");
+                        var struck = Target(w[2]);
+                        struck.GetComponent<IDestructible>().Damage(Attack.MakeHit(striker, Item(w[3]).GetComponent<ItemDrop>().m_itemData, struck.transform.position));
+                    }
                     else
                     {
                         var other = _world.OtherPlayer ?? throw new InvalidOperationException("no peer has joined");
@@ -109,12 +118,12 @@ namespace Example
                     Frames.Step(Frame);
                     break;
                 case "quest":
-                    bool ok = AlreLioPlugin.SetUltimateQuestCompleted(Local, w[1] == "done", out string reason);
+                    bool ok = AlreLioPlugin.SetUltimateQuestCompleted(_world.LocalPlayer, w[1] == "done", out string reason);
                     Console.WriteLine($"[quest] {(ok ? "accepted" : "refused")}: {reason}");
                     break;
                 case "assign":
                     var slot = (SkillSlot)int.Parse(w[1]);
-                    bool assigned = AlreLioPlugin.AssignAttack(Local, slot, string.Join(" ", w.Skip(2)), out string why);
+                    bool assigned = AlreLioPlugin.AssignAttack(_world.LocalPlayer, slot, string.Join(" ", w.Skip(2)), out string why);
                     Console.WriteLine($"[assign] {(assigned ? "equipped" : "refused")}: {why}");
                     break;
                 default: throw new ArgumentException("unknown command");
@@ -158,6 +167,8 @@ namespace Example
 
         private static void Status()
         {
+            Console.WriteLine("[status] ground " + string.Join(", ", Object.FindObjectsOfType<ItemDrop>().Where(d => d.transform.parent == null).GroupBy(d => d.m_itemData.m_shared.m_name).Select(g => $"{g.Key} x{g.Sum(d => d.m_itemData.m_stack)}")));
+            if (_world.LocalPlayer == null) return;
             var p = Local;
             Console.WriteLine($"[status] health {p.GetHealth():0.#}/{p.GetMaxHealth():0.#} stamina {p.GetStamina():0.#}/{p.GetMaxStamina():0.#} eitr {p.GetEitr():0.#}/{p.GetMaxEitr():0.#} armour {p.GetBodyArmor():0.#} carry {p.GetMaxCarryWeight():0.#}");
             Console.WriteLine("[status] effects " + string.Join(", ", p.GetSEMan().GetStatusEffects().Select(e => $"{e.m_name} {(e.m_ttl > 0 ? e.GetRemaningTime().ToString("0.#") + "s" : "")}".Trim())));

@@ -138,8 +138,9 @@ namespace Example
         public GameObject Spawn(string prefab, float metres)
         {
             var source = ZNetScene.instance.GetPrefab(prefab) ?? throw new ArgumentException("No prefab " + prefab);
-            var from = LocalPlayer.transform;
-            return Object.Instantiate(source, from.position + from.forward * metres, Quaternion.LookRotation(-from.forward));
+            var from = LocalPlayer != null ? LocalPlayer.transform : null;
+            var forward = from != null ? from.forward : Vector3.forward;
+            return Object.Instantiate(source, (from != null ? from.position : Vector3.zero) + forward * metres, Quaternion.LookRotation(-forward));
         }
 
         private T Prefab<T>(string name, string layer = "Default") where T : Component

@@ -93,6 +93,9 @@ namespace Example
                     break;
                 case "mmo": if (w[1] == "open") EpicMMOSystem.MyUI.Show(); else EpicMMOSystem.MyUI.Hide(); Frames.Step(Frame); break;
                 case "altar": if (w[1] == "open") ObviniaEpicClassSystem.UI.ClassAltarUI.Open(Local); else ObviniaEpicClassSystem.UI.ClassAltarUI.Close(); Frames.Step(Frame); break;
+                case "menu": if (w[1] == "open") Menu.instance.Show(); else Menu.instance.Hide(); Frames.Step(Frame); break;
+                case "inventory": if (w[1] == "open") InventoryGui.instance.Show(); else InventoryGui.instance.Hide(); Frames.Step(Frame); break;
+                case "map": Minimap.instance.SetMapMode(w[1] == "open" ? Minimap.MapMode.Large : Minimap.MapMode.Small); Frames.Step(Frame); break;
                 case "click": Click(string.Join(" ", w.Skip(1))); Frames.Step(Frame); break;
                 case "screen": Screen(); break;
                 case "compendium":

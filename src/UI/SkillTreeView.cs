@@ -569,7 +569,7 @@ namespace AlreLio.UI
                 bool ultimateUnlocked = slots?[4] != null;
                 var assigned = slots?[slot - 1];
                 var label = _slotNames[slot - 1];
-                label.text = slot switch { 1 => "Skill 1 (Mouse 5)", 2 => "Skill 2 (Mouse 4)", 3 => "Skill 3 (Block+Mouse 5)", 4 => "Skill 4 (Block+Mouse 4)", _ => "Slot 5 (Ultimate)" };
+                label.text = slot switch { 1 => "Skill 1 (Mouse 4)", 2 => "Skill 2 (Mouse 5)", 3 => "Skill 3 (Block+Mouse 4)", 4 => "Skill 4 (Block+Mouse 5)", _ => "Slot 5 (Ultimate)" };
                 _slotNames[slot - 1].supportRichText = false;
                 _slotIcons[slot - 1].sprite = assigned == null ? SkillVisualAssets.Menu : SkillVisualAssets.Icon(assigned);
                 _slotIcons[slot - 1].color = slot == 5 && !ultimateUnlocked ? new Color(.3f, .3f, .3f) : Color.white;
@@ -937,8 +937,7 @@ namespace AlreLio.UI
             if (_tree.Ready && !_tree.CanEdit) _message.text = "Wait 10 seconds out of combat to change the tree.";
             if (_tree.Ready && !_buy.interactable && selectedRank < selected.MaxRank)
             {
-                _tree.CanBuyNode(selected.Id, out string reason);
-                _message.text = VisibleMessage(reason);
+                if (!_tree.CanBuyNode(selected.Id, out string reason)) _message.text = VisibleMessage(reason);
             }
         }
 

@@ -160,7 +160,8 @@ namespace Example
         {
             var p = Local;
             Console.WriteLine($"[status] health {p.GetHealth():0.#}/{p.GetMaxHealth():0.#} stamina {p.GetStamina():0.#}/{p.GetMaxStamina():0.#} eitr {p.GetEitr():0.#}/{p.GetMaxEitr():0.#} armour {p.GetBodyArmor():0.#} carry {p.GetMaxCarryWeight():0.#}");
-            Console.WriteLine("[status] effects " + string.Join(", ", p.GetSEMan().GetStatusEffects().Select(e => $"{e.m_name} {(e.m_ttl > 0 ? e.GetRemaningTime().ToString("0.#") + "s" : "")}".Trim())));
+            Console.WriteLine($"[status] position {p.transform.position} facing {Mathf.RoundToInt(p.transform.eulerAngles.y)}");
+            Console.WriteLine("[status] effects " + string.Join(", ", p.GetSEMan().GetStatusEffects().Select(e => $"{e.name} {(e.m_ttl > 0 ? e.GetRemaningTime().ToString("0.#") + "s" : "")}".Trim())));
             Console.WriteLine("[status] inventory " + string.Join(", ", p.GetInventory().GetAllItems()));
             foreach (var c in Character.GetAllCharacters().Where(c => c != p))
                 Console.WriteLine($"[status] {Utils.GetPrefabName(c.gameObject)} health {c.GetHealth():0.#}/{c.GetMaxHealth():0.#} at {c.transform.position}");

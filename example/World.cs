@@ -89,7 +89,7 @@ namespace Example
             _prefabRoot = new GameObject("_Prefabs");
             _prefabRoot.SetActive(false);
             var items = Items();
-            var prefabs = new List<GameObject> { PlayerPrefab(), Monster("Greyling", 40f), Tree("Beech1", 30f), Rock<MineRock5>("rock4_copper", "CopperOre"), Rock<MineRock>("MineRock_Tin", "TinOre"), Pickable("Pickable_Carrot", "Carrot"), Odin(), Workbench() };
+            var prefabs = new List<GameObject> { PlayerPrefab(), Monster("Greyling", 40f, new DamageTypes { m_slash = 10f }), Monster("Troll", 600f, new DamageTypes { m_blunt = 90f }), Tree("Beech1", 30f), Rock<MineRock5>("rock4_copper", "CopperOre"), Rock<MineRock>("MineRock_Tin", "TinOre"), Pickable("Pickable_Carrot", "Carrot"), Odin(), Workbench() };
             prefabs.AddRange(Effects.Select(EffectPrefab));
             prefabs.AddRange(items);
 
@@ -171,7 +171,7 @@ namespace Example
             var go = view.gameObject;
             go.AddComponent<ZSyncAnimation>();
             var capsule = go.AddComponent<CapsuleCollider>(); capsule.center = new Vector3(0f, 0.9f, 0f); capsule.height = 1.8f; capsule.radius = 0.4f;
-            go.AddComponent<Rigidbody>().isKinematic = true;
+            go.AddComponent<Rigidbody>();
             var eye = Child(go, "EyePos", new Vector3(0f, 1.6f, 0f));
             var visual = Child(go, "Visual", Vector3.zero);
             var animator = visual.AddComponent<Animator>();
@@ -189,7 +189,8 @@ namespace Example
             return go;
         }
 
-        private GameObject Monster(string name, float health)
+        /// <summary>A monster: a humanoid with its claws or club as its unarmed weapon and a mind that strikes enemies in reach.</summary>
+        private GameObject Monster(string name, float health, DamageTypes damage)
         {
             var view = Prefab<ZNetView>(name, "character");
             var go = view.gameObject;
@@ -198,6 +199,7 @@ namespace Example
             Child(go, "Visual", Vector3.zero).AddComponent<Animator>();
             var character = go.AddComponent<Humanoid>();
             character.m_name = "$enemy_" + name.ToLowerInvariant(); character.m_health = health; character.m_faction = Character.Faction.ForestMonsters;
+            character.m_unarmedWeapon = new ItemDrop.ItemData { m_shared = { m_name = name + "_attack", m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon, m_skillType = Skills.SkillType.Unarmed, m_damages = damage, m_attack = new Attack { m_attackAnimation = "attack", m_attackStamina = 0f } } };
             go.AddComponent<MonsterAI>();
             return go;
         }

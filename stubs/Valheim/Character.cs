@@ -38,6 +38,8 @@ public class Character : MonoBehaviour, IDestructible
     }
     protected virtual void OnDestroy() => s_characters.Remove(this);
     protected virtual void Update() { if (!IsDead()) m_seman.Update(Time.deltaTime); }
+    /// <summary>On the ground a character's body does not slide: what moved it last step stops unless it is driven again.</summary>
+    protected virtual void FixedUpdate() { var body = GetComponent<Rigidbody>(); if (body != null && !body.isKinematic) body.linearVelocity = Vector3.zero; }
 
     public static List<Character> GetAllCharacters() => s_characters;
     public bool IsOwner() => m_nview != null && m_nview.IsOwner();
@@ -149,8 +151,10 @@ public class Humanoid : Character
         float eitr = attack.GetAttackEitr(this, weapon);
         if (this is Player player)
         {
-            if (!player.HaveStamina(attack.m_attackStamina) || !player.HaveEitr(eitr)) return false;
-            player.UseStamina(attack.m_attackStamina);
+            float stamina = attack.m_attackStamina;
+            m_seman.ModifyAttackStaminaUsage(attack.m_attackStamina, ref stamina);
+            if (!player.HaveStamina(stamina) || !player.HaveEitr(eitr)) return false;
+            player.UseStamina(stamina);
             player.UseEitr(eitr);
         }
         m_currentAttack = attack;
@@ -243,6 +247,7 @@ public class Player : Humanoid
     protected override void Update()
     {
         if (!m_statsReady) { m_statsReady = true; m_health = GetMaxHealth(); m_stamina = GetMaxStamina(); m_eitr = GetMaxEitr(); }
+        if (this == m_localPlayer && Input.GetKeyDown(KeyCode.Tab)) { if (InventoryGui.IsVisible()) InventoryGui.instance.Hide(); else InventoryGui.instance.Show(); }
         if (this == m_localPlayer && !IsDead() && TakeInput())
         {
             Vector3 move = Vector3.zero;
@@ -320,7 +325,30 @@ public class BaseAI : MonoBehaviour
     }
 }
 
-public class MonsterAI : BaseAI { }
+/// <summary>A monster's mind: it strikes the nearest enemy within its weapon's reach, one interval after it appears and then once each interval.</summary>
+public class MonsterAI : BaseAI
+{
+    public float m_attackInterval = 2f;
+    private Humanoid m_character;
+    private ZNetView m_nview;
+    private float m_nextAttack;
+
+    private void Awake() { m_character = GetComponent<Humanoid>(); m_nview = GetComponent<ZNetView>(); m_nextAttack = Time.time + m_attackInterval; }
+    private void Update()
+    {
+        if (m_character == null || m_character.IsDead() || m_character.IsStaggering() || m_nview == null || !m_nview.IsOwner() || Time.time < m_nextAttack) return;
+        var weapon = m_character.GetCurrentWeapon();
+        if (weapon == null) return;
+        float reach = weapon.m_shared.m_attack.m_attackRange;
+        var target = Character.GetAllCharacters().Where(c => !c.IsDead() && IsEnemy(m_character, c) && Vector3.Distance(c.transform.position, transform.position) <= reach + c.GetRadius())
+            .OrderBy(c => Vector3.Distance(c.transform.position, transform.position)).FirstOrDefault();
+        if (target == null) return;
+        m_nextAttack = Time.time + m_attackInterval;
+        var to = target.transform.position - transform.position; to.y = 0f;
+        if (to.sqrMagnitude > 1e-4f) transform.rotation = Quaternion.LookRotation(to);
+        m_character.StartAttack(target, false);
+    }
+}
 
 public class Skills : MonoBehaviour
 {

@@ -101,11 +101,8 @@ namespace Example
                 case "status": Status(); break;
                 case "peer":
                     if (w[1] == "join") { var p = _world.JoinPeer(); Console.WriteLine($"[peer] {p.GetPlayerName()} joined at {p.transform.position}"); }
-                    else
-                    {
-                        var other = _world.OtherPlayer ?? throw new InvalidOperationException("no peer has joined");
-                        other.GetComponent<ZNetView>().HandleRoutedRPC(World.OtherPeer, "HESS_Presentation_v1", w[2], ++_sequence, other.GetHeadPoint(), other.transform.rotation);
-                    }
+                    else if (w[1] == "effect") _world.PeerEffect(w[2], w.Length > 3 ? w[3] : "");
+                    else PeerRpc(w.Skip(2).ToList());
                     Frames.Step(Frame);
                     break;
                 case "quest":
@@ -119,6 +116,23 @@ namespace Example
                     break;
                 default: throw new ArgumentException("unknown command");
             }
+        }
+
+        /// <summary>The other peer sends the presentation RPC for its player: the next sequence number, its head position and facing.
+        /// Trailing pairs change what it sends: "seq N" that sequence number, "ahead M" a position M metres before its head, "from PEER" another sender.</summary>
+        private static void PeerRpc(List<string> words)
+        {
+            var other = _world.OtherPlayer ?? throw new InvalidOperationException("no peer has joined");
+            int sequence = _sequence + 1; float ahead = 0f; long sender = World.OtherPeer;
+            while (words.Count >= 3 && (words[^2] == "seq" || words[^2] == "ahead" || words[^2] == "from"))
+            {
+                if (words[^2] == "seq") sequence = int.Parse(words[^1]); else if (words[^2] == "ahead") ahead = Number(words[^1]); else sender = long.Parse(words[^1]);
+                words.RemoveRange(words.Count - 2, 2);
+            }
+            _sequence = Math.Max(_sequence, sequence);
+            string command = string.Join(" ", words);
+            bool handled = other.GetComponent<ZNetView>().HandleRoutedRPC(sender, "HESS_Presentation_v1", command, sequence, other.GetHeadPoint() + other.transform.forward * ahead, other.transform.rotation);
+            Console.WriteLine($"[peer] {sender} sent HESS_Presentation_v1 {command} {sequence}{(handled ? "" : " (no handler)")}");
         }
 
         private static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
@@ -158,15 +172,23 @@ namespace Example
 
         private static void Status()
         {
-            var p = Local;
+            var p = _world.LocalPlayer;
+            if (p != null) PlayerStatus(p);
+            foreach (var c in Character.GetAllCharacters().Where(c => c != p))
+                Console.WriteLine($"[status] {Utils.GetPrefabName(c.gameObject)} health {c.GetHealth():0.#}/{c.GetMaxHealth():0.#} at {c.transform.position}");
+            foreach (var fx in Object.FindObjectsOfType<ParticleSystem>().Where(f => f.name.EndsWith("(Clone)") && f.transform.parent?.GetComponentInParent<ParticleSystem>() == null))
+                Console.WriteLine($"[status] effect {fx.name} at {fx.transform.position} colour {ColorUtility.ToHtmlStringRGB(fx.main.startColor.color)} {(fx.isPlaying ? "playing" : "stopped")}");
+        }
+
+        private static void PlayerStatus(Player p)
+        {
             Console.WriteLine($"[status] health {p.GetHealth():0.#}/{p.GetMaxHealth():0.#} stamina {p.GetStamina():0.#}/{p.GetMaxStamina():0.#} eitr {p.GetEitr():0.#}/{p.GetMaxEitr():0.#} armour {p.GetBodyArmor():0.#} carry {p.GetMaxCarryWeight():0.#}");
             Console.WriteLine($"[status] position {p.transform.position} facing {Mathf.RoundToInt(p.transform.eulerAngles.y)}");
             Console.WriteLine("[status] effects " + string.Join(", ", p.GetSEMan().GetStatusEffects().Select(e => $"{e.name} {(e.m_ttl > 0 ? e.GetRemaningTime().ToString("0.#") + "s" : "")}".Trim())));
             Console.WriteLine("[status] inventory " + string.Join(", ", p.GetInventory().GetAllItems()));
-            foreach (var c in Character.GetAllCharacters().Where(c => c != p))
-                Console.WriteLine($"[status] {Utils.GetPrefabName(c.gameObject)} health {c.GetHealth():0.#}/{c.GetMaxHealth():0.#} at {c.transform.position}");
-            foreach (var fx in Object.FindObjectsOfType<ParticleSystem>().Where(f => f.name.EndsWith("(Clone)") && f.transform.parent?.GetComponentInParent<ParticleSystem>() == null))
-                Console.WriteLine($"[status] effect {fx.name} at {fx.transform.position}");
+            var animator = p.GetVisual().GetComponent<Animator>();
+            int state = animator.GetCurrentAnimatorStateInfo(0).shortNameHash;
+            Console.WriteLine("[status] animation " + (animator.States.FirstOrDefault(s => Animator.StringToHash(s) == state) ?? "none"));
         }
     }
 }

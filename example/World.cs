@@ -89,7 +89,7 @@ namespace Example
             _prefabRoot = new GameObject("_Prefabs");
             _prefabRoot.SetActive(false);
             var items = Items();
-            var prefabs = new List<GameObject> { PlayerPrefab(), Monster("Greyling", 40f, new DamageTypes { m_slash = 10f }), Monster("Troll", 600f, new DamageTypes { m_blunt = 90f }), Tree("Beech1", 30f), Rock<MineRock5>("rock4_copper", "CopperOre"), Rock<MineRock>("MineRock_Tin", "TinOre"), Pickable("Pickable_Carrot", "Carrot"), Odin(), Workbench() };
+            var prefabs = new List<GameObject> { PlayerPrefab(), Monster("Greyling", 40f, new DamageTypes { m_slash = 10f }), Monster("Troll", 600f, new DamageTypes { m_blunt = 90f }), Monster("Blob", 50f, new DamageTypes { m_poison = 4f }), Tree("Beech1", 30f), Rock<MineRock5>("rock4_copper", "CopperOre"), Rock<MineRock>("MineRock_Tin", "TinOre"), Pickable("Pickable_Carrot", "Carrot"), Odin(), Workbench() };
             prefabs.AddRange(Effects.Select(EffectPrefab));
             prefabs.AddRange(items);
 
@@ -99,6 +99,12 @@ namespace Example
             zns.m_prefabs.AddRange(prefabs);
             var odb = scene.AddComponent<ObjectDB>();
             odb.m_items.AddRange(items);
+            foreach (var (effect, ttl) in new[] { ("Burning", 5f), ("Poison", 10f), ("Frost", 5f) })
+            {
+                var se = ScriptableObject.CreateInstance<StatusEffect>();
+                se.name = se.m_name = effect; se.m_ttl = ttl;
+                odb.m_StatusEffects.Add(se);
+            }
             scene.SetActive(true);
 
             new GameObject("Ground") { layer = LayerMask.NameToLayer("terrain") }.AddComponent<BoxCollider>().size = new Vector3(1000f, 1f, 1000f);
@@ -123,6 +129,18 @@ namespace Example
             OtherPlayer = SpawnPlayer(at, OtherPlayerId, "Peer");
             OtherPlayer.GetComponent<ZNetView>().GetZDO().SetOwner(OtherPeer);
             return OtherPlayer;
+        }
+
+        /// <summary>A networked effect object that the other peer made reaches this machine at its player, with its ZDO: owned by that peer and,
+        /// when the peer's AlreLio made it for a class family, flagged as a skill effect of that family.</summary>
+        public GameObject PeerEffect(string prefab, string family)
+        {
+            var other = OtherPlayer ?? throw new InvalidOperationException("no peer has joined");
+            var source = ZNetScene.instance.GetPrefab(prefab) ?? throw new ArgumentException("No prefab " + prefab);
+            if (source.GetComponent<ZNetView>() == null) throw new ArgumentException(prefab + " is not a networked object");
+            var zdo = new ZDO(OtherPeer);
+            if (family.Length > 0) { zdo.Set("HESS_VisualEffect", true); zdo.Set("HESS_VisualFamily", family); }
+            return ZNetScene.instance.CreateObject(source, zdo, other.transform.position, other.transform.rotation);
         }
 
         private Player SpawnPlayer(Vector3 at, long id, string name)
@@ -259,6 +277,8 @@ namespace Example
         private GameObject EffectPrefab(string name)
         {
             var fx = Prefab<ParticleSystem>(name, "effect");
+            // Lingering area effects are networked objects, seen by every peer, and started by whoever spawns them.
+            if (name.StartsWith("vfx_aoe_")) { fx.gameObject.AddComponent<ZNetView>(); var main = fx.main; main.playOnAwake = false; }
             if (!name.Contains("projectile") && !name.StartsWith("arrow_") && !name.StartsWith("spear_")) return fx.gameObject;
             fx.gameObject.AddComponent<ZNetView>();
             fx.gameObject.AddComponent<Rigidbody>().useGravity = false;

@@ -11,12 +11,14 @@ namespace AlreLio.Tests
         public Game() { Directory.CreateDirectory(Dir); }
         public string ConfigFile => Path.Combine(Dir, "BepInEx", "config", "AlreLio.cfg");
         public string LedgerFile => Path.Combine(Dir, "BepInEx", "config", "AlreLio", "characters", "1001.json");
+        /// <summary>The start to run; a test may point it at a copy (with AlreLio.dll beside it).</summary>
+        public string Example { get; set; } = Path.Combine(AppContext.BaseDirectory, "example.dll");
 
         /// <summary>Starts the game with the options, sends one command a line, then quits; returns all it printed.</summary>
         public string Run(string commands, params string[] options)
         {
             var start = new ProcessStartInfo("dotnet") { WorkingDirectory = Dir, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "example.dll"));
+            start.ArgumentList.Add(Example);
             foreach (var option in options) start.ArgumentList.Add(option);
             using var process = Process.Start(start)!;
             var error = process.StandardError.ReadToEndAsync();

@@ -83,6 +83,9 @@ public class Character : MonoBehaviour, IDestructible
         float damage = HitData.ApplyArmor(hit.GetTotalDamage(), GetBodyArmor());
         if (damage <= 0f) return;
         m_health -= damage;
+        // Fire sets the victim burning, poison poisons it, frost chills it: the game's status effects of those names.
+        foreach (var (amount, effect) in new[] { (hit.m_damage.m_fire, "Burning"), (hit.m_damage.m_poison, "Poison"), (hit.m_damage.m_frost, "Frost") })
+            if (amount > 0f && ObjectDB.instance?.GetStatusEffect(effect.GetStableHashCode()) is StatusEffect se) m_seman.AddStatusEffect(se, true);
         if (stagger > 0f && damage >= GetMaxHealth() * 0.25f) m_staggerUntil = Time.time + 0.5f;
         if (m_health <= 0f) { m_health = 0f; OnDeath(); }
     }

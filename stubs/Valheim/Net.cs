@@ -56,12 +56,16 @@ public class ZNetView : MonoBehaviour
     private ZDO m_zdo;
     private readonly Dictionary<string, Delegate> m_functions = new Dictionary<string, Delegate>();
 
-    /// <summary>A networked instance wakes with a new ZDO owned by this peer, unless init is disabled (prefab work).</summary>
+    /// <summary>The ZDO of an object another peer made, while ZNetScene builds it here.</summary>
+    internal static ZDO s_arriving;
+
+    /// <summary>A networked instance wakes with a new ZDO owned by this peer (or the ZDO it arrived with), unless init is disabled (prefab work).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
         if (m_forceDisableInit) return;
-        m_zdo = new ZDO(ZDOMan.GetSessionID()) { Type = m_type, Persistent = m_persistent };
+        m_zdo = s_arriving ?? new ZDO(ZDOMan.GetSessionID()) { Type = m_type, Persistent = m_persistent };
+        s_arriving = null;
     }
     private void OnDestroy() { m_zdo = null; m_functions.Clear(); }
 
@@ -88,11 +92,12 @@ public class ZNetView : MonoBehaviour
     }
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(Everybody, method, parameters);
 
-    /// <summary>An RPC arriving from a peer: the handler registered under its name runs with the sender's id.</summary>
-    public void HandleRoutedRPC(long sender, string method, params object[] parameters)
+    /// <summary>An RPC arriving from a peer: the handler registered under its name runs with the sender's id; false when the view has none.</summary>
+    public bool HandleRoutedRPC(long sender, string method, params object[] parameters)
     {
-        if (m_zdo == null || !m_functions.TryGetValue(method, out var f)) return;
+        if (m_zdo == null || !m_functions.TryGetValue(method, out var f)) return false;
         f.DynamicInvoke(new object[] { sender }.Concat(parameters).ToArray());
+        return true;
     }
 
     private static string Format(object value) => value switch
@@ -123,6 +128,13 @@ public class ZNetScene : MonoBehaviour
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var prefab) && prefab != null ? prefab : null;
     public List<string> GetPrefabNames() => m_namedPrefabs.Values.Where(p => p != null).Select(p => p.name).ToList();
+    /// <summary>An object another peer made reaches this machine: it is built from its prefab around the ZDO it already has.</summary>
+    public GameObject CreateObject(GameObject prefab, ZDO zdo, Vector3 position, Quaternion rotation)
+    {
+        ZNetView.s_arriving = zdo;
+        try { return UnityEngine.Object.Instantiate(prefab, position, rotation); }
+        finally { ZNetView.s_arriving = null; }
+    }
     /// <summary>Destroys a networked object (the owner removes it for every peer).</summary>
     public void Destroy(GameObject go) => UnityEngine.Object.Destroy(go);
 }

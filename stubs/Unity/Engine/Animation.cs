@@ -1,5 +1,6 @@
 // Stand-in for Unity's Animator: no clips play; parameters, triggers, speed and the state last
-// cross-faded to are held so that callers can set and read them.
+// cross-faded to are held so that callers can set and read them; a set trigger naming a state
+// moves the controller into it on its next step.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -86,6 +87,8 @@ namespace UnityEngine
         public bool IsInTransition(int layerIndex) => false;
         public Transform GetBoneTransform(HumanBodyBones bone) => null;
         public void Update(float deltaTime) { }
+        /// <summary>The controller's step each frame, after the scripts' Update: a set trigger that names one of its states moves it into that state and is used up.</summary>
+        private void LateUpdate() { foreach (var state in States) if (_triggers.Remove(StringToHash(state))) CrossFade(state, 0f); }
         public void Rebind() { _floats.Clear(); _bools.Clear(); _ints.Clear(); _triggers.Clear(); }
     }
 

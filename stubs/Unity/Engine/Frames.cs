@@ -10,7 +10,12 @@ namespace UnityEngine
     public static class Frames
     {
         private static readonly List<(Object obj, float at)> Pending = new List<(Object, float)>();
-        internal static void QueueDestroy(Object obj, float at) { if (!Pending.Any(p => ReferenceEquals(p.obj, obj))) Pending.Add((obj, at)); }
+        /// <summary>Queues a destroy; an object already queued keeps the earlier of the two times.</summary>
+        internal static void QueueDestroy(Object obj, float at)
+        {
+            int i = Pending.FindIndex(p => ReferenceEquals(p.obj, obj));
+            if (i < 0) Pending.Add((obj, at)); else if (at < Pending[i].at) Pending[i] = (obj, at);
+        }
 
         /// <summary>Runs one frame of dt seconds.</summary>
         public static void Step(float dt = 0.02f)

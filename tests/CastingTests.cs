@@ -129,13 +129,14 @@ namespace AlreLio.Tests
         public void TheWindupHoldsThePlayerAndIsDroppedWhenThePlayerDies()
         {
             using var game = new Game();
-            string output = game.Character("Warrior", 20, Saved.BaseAttack, "[Skill Cast Timing]; Cleaving StrikeWindupSeconds = 1.5").Run(Warrior + "; equip SwordBronze; hold W; key Mouse3; wait 0.5; status; wait 1.2; status; release W; hold Mouse3; key Mouse0; release Mouse3; wait 0.7; status; key Mouse0; wait 0.7; status; wait 6; spawn Troll 2; wait 1; key Mouse3; wait 2; status");
+            string output = game.Character("Warrior", 20, Saved.BaseAttack, "[Skill Cast Timing]; Cleaving StrikeWindupSeconds = 1.5").Run(Warrior + "; equip SwordBronze; hold W; key Mouse3; wait 0.38; key Mouse0; wait 0.1; status; wait 1.2; status; release W; hold Mouse3; key Mouse0; release Mouse3; wait 0.7; status; key Mouse0; wait 0.7; status; wait 6; spawn Troll 2; wait 1; key Mouse3; wait 2; status");
             var positions = Regex.Matches(output, @"position \(0\.00, 0\.00, ([\d.]+)\)").Select(m => m.Groups[1].Value).ToArray();
-            // Held in place through the windup, walking again once the strike is released.
+            // Held in place through the windup (the attack key swings nothing), walking again once the strike is released.
             Assert.Equal("0.00", positions[0]);
             Assert.Equal("0.80", positions[1]);
             // With the skill key down (on cooldown) the attack key does not swing the sword; alone it does.
             var stamina = Regex.Matches(output, @"stamina ([\d.]+)/").Select(m => float.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            Assert.Equal(85.15f, stamina[0], 1);
             Assert.True(stamina[2] > stamina[1]);
             Assert.True(stamina[3] < stamina[2] - 9f);
             // The Troll kills the player during the second windup: its strike never lands.

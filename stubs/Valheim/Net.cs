@@ -1,7 +1,7 @@
 // Stand-in for Valheim's network objects on one machine: ZDOs with an owner and typed values,
 // ZNetView with RPCs delivered to every handler registered for the view, the prefab registry
-// (ZNetScene) and the animation sync. No packets: peers are ids, and a message from another peer
-// arrives through ZNetView.HandleRoutedRPC.
+// (ZNetScene) and the animation sync. No packets: peers are ids, a message from another peer
+// arrives through ZNetView.HandleRoutedRPC and an object it made through ZNetScene.CreateObject.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -89,7 +89,7 @@ namespace Example
             _prefabRoot = new GameObject("_Prefabs");
             _prefabRoot.SetActive(false);
             var items = Items();
-            var prefabs = new List<GameObject> { PlayerPrefab(), Monster("Greyling", 40f), Tree("Beech1", 30f), Rock<MineRock5>("rock4_copper", "CopperOre"), Rock<MineRock>("MineRock_Tin", "TinOre"), Pickable("Pickable_Carrot", "Carrot"), Odin(), Workbench() };
+            var prefabs = new List<GameObject> { PlayerPrefab(), Monster("Greyling", 40f, new DamageTypes { m_slash = 10f }), Monster("Troll", 600f, new DamageTypes { m_blunt = 90f }), Monster("Blob", 50f, new DamageTypes { m_poison = 4f }), Tree("Beech1", 30f), Rock<MineRock5>("rock4_copper", "CopperOre"), Rock<MineRock>("MineRock_Tin", "TinOre"), Pickable("Pickable_Carrot", "Carrot"), Odin(), Workbench() };
             prefabs.AddRange(Effects.Select(EffectPrefab));
             prefabs.AddRange(items);
 
@@ -99,6 +99,12 @@ namespace Example
             zns.m_prefabs.AddRange(prefabs);
             var odb = scene.AddComponent<ObjectDB>();
             odb.m_items.AddRange(items);
+            foreach (var (effect, ttl) in new[] { ("Burning", 5f), ("Poison", 10f), ("Frost", 5f) })
+            {
+                var se = ScriptableObject.CreateInstance<StatusEffect>();
+                se.name = se.m_name = effect; se.m_ttl = ttl;
+                odb.m_StatusEffects.Add(se);
+            }
             scene.SetActive(true);
 
             new GameObject("Ground") { layer = LayerMask.NameToLayer("terrain") }.AddComponent<BoxCollider>().size = new Vector3(1000f, 1f, 1000f);
@@ -123,6 +129,18 @@ namespace Example
             OtherPlayer = SpawnPlayer(at, OtherPlayerId, "Peer");
             OtherPlayer.GetComponent<ZNetView>().GetZDO().SetOwner(OtherPeer);
             return OtherPlayer;
+        }
+
+        /// <summary>A networked effect object that the other peer made reaches this machine at its player, with its ZDO: owned by that peer and,
+        /// when the peer's AlreLio made it for a class family, flagged as a skill effect of that family.</summary>
+        public GameObject PeerEffect(string prefab, string family)
+        {
+            var other = OtherPlayer ?? throw new InvalidOperationException("no peer has joined");
+            var source = ZNetScene.instance.GetPrefab(prefab) ?? throw new ArgumentException("No prefab " + prefab);
+            if (source.GetComponent<ZNetView>() == null) throw new ArgumentException(prefab + " is not a networked object");
+            var zdo = new ZDO(OtherPeer);
+            if (family.Length > 0) { zdo.Set("HESS_VisualEffect", true); zdo.Set("HESS_VisualFamily", family); }
+            return ZNetScene.instance.CreateObject(source, zdo, other.transform.position, other.transform.rotation);
         }
 
         private Player SpawnPlayer(Vector3 at, long id, string name)
@@ -172,7 +190,7 @@ namespace Example
             var go = view.gameObject;
             go.AddComponent<ZSyncAnimation>();
             var capsule = go.AddComponent<CapsuleCollider>(); capsule.center = new Vector3(0f, 0.9f, 0f); capsule.height = 1.8f; capsule.radius = 0.4f;
-            go.AddComponent<Rigidbody>().isKinematic = true;
+            go.AddComponent<Rigidbody>();
             var eye = Child(go, "EyePos", new Vector3(0f, 1.6f, 0f));
             var visual = Child(go, "Visual", Vector3.zero);
             var animator = visual.AddComponent<Animator>();
@@ -190,7 +208,8 @@ namespace Example
             return go;
         }
 
-        private GameObject Monster(string name, float health)
+        /// <summary>A monster: a humanoid with its claws or club as its unarmed weapon and a mind that strikes enemies in reach.</summary>
+        private GameObject Monster(string name, float health, DamageTypes damage)
         {
             var view = Prefab<ZNetView>(name, "character");
             var go = view.gameObject;
@@ -199,6 +218,7 @@ namespace Example
             Child(go, "Visual", Vector3.zero).AddComponent<Animator>();
             var character = go.AddComponent<Humanoid>();
             character.m_name = "$enemy_" + name.ToLowerInvariant(); character.m_health = health; character.m_faction = Character.Faction.ForestMonsters;
+            character.m_unarmedWeapon = new ItemDrop.ItemData { m_shared = { m_name = name + "_attack", m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon, m_skillType = Skills.SkillType.Unarmed, m_damages = damage, m_attack = new Attack { m_attackAnimation = "attack", m_attackStamina = 0f } } };
             go.AddComponent<MonsterAI>();
             return go;
         }
@@ -258,6 +278,8 @@ namespace Example
         private GameObject EffectPrefab(string name)
         {
             var fx = Prefab<ParticleSystem>(name, "effect");
+            // Lingering area effects are networked objects, seen by every peer, and started by whoever spawns them.
+            if (name.StartsWith("vfx_aoe_")) { fx.gameObject.AddComponent<ZNetView>(); var main = fx.main; main.playOnAwake = false; }
             if (!name.Contains("projectile") && !name.StartsWith("arrow_") && !name.StartsWith("spear_")) return fx.gameObject;
             fx.gameObject.AddComponent<ZNetView>();
             fx.gameObject.AddComponent<Rigidbody>().useGravity = false;

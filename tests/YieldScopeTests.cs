@@ -12,7 +12,7 @@ namespace AlreLio.Tests
     /// The yield hooks in process, as a dedicated server runs them (no tree): each RPC's scope decides what
     /// GetDropList adds, nested RPCs restore the outer scope, a throw pops it, and only listed items gain.
     /// </summary>
-    [Collection("Stand-ins")]
+    [Collection("Stand-in world")]
     public class YieldScopeTests
     {
         /// <summary>Runs the queued actions, one each time a dropped item wakes in the world (inside the RPC that dropped it).</summary>

@@ -73,7 +73,8 @@ namespace Example
                     var target = Target(w[1]);
                     var weapon = Local.GetCurrentWeapon() ?? throw new InvalidOperationException("no weapon equipped");
                     Local.SetLookDir(target.transform.position - Local.transform.position);
-                    target.GetComponent<IDestructible>().Damage(Attack.MakeHit(Local, weapon, target.transform.position));
+                    var destructible = target.GetComponent<IDestructible>();
+                    destructible.Damage(Attack.MakeHit(Local, weapon, (Component)destructible));
                     Frames.Step(Frame);
                     break;
                 case "look":
@@ -112,7 +113,8 @@ namespace Example
                     {
                         var striker = _world.OtherPlayer ?? throw new InvalidOperationException("no peer has joined");
                         var struck = Target(w[2]);
-                        struck.GetComponent<IDestructible>().Damage(Attack.MakeHit(striker, Item(w[3]).GetComponent<ItemDrop>().m_itemData, struck.transform.position));
+                        var struckPart = struck.GetComponent<IDestructible>();
+                        struckPart.Damage(Attack.MakeHit(striker, Item(w[3]).GetComponent<ItemDrop>().m_itemData, (Component)struckPart));
                     }
                     else PeerRpc(w.Skip(2).ToList());
                     Frames.Step(Frame);

@@ -162,12 +162,16 @@ public class Attack
                 if (d is Character c && !BaseAI.IsEnemy(attacker, c)) continue;
                 targets.Add(d);
             }
-        foreach (var d in targets) d.Damage(MakeHit(attacker, weapon, ((Component)d).transform.position));
+        foreach (var d in targets) d.Damage(MakeHit(attacker, weapon, (Component)d));
     }
 
-    public static HitData MakeHit(Character attacker, ItemDrop.ItemData weapon, Vector3 point)
+    /// <summary>A weapon's hit on a target; chopping a tree trains woodcutting and breaking a rock the pickaxe.</summary>
+    public static HitData MakeHit(Character attacker, ItemDrop.ItemData weapon, Component target)
     {
-        var hit = new HitData { m_damage = weapon.GetDamage(), m_skill = weapon.m_shared.m_skillType, m_toolTier = weapon.m_shared.m_toolTier, m_point = point, m_ranged = weapon.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow };
+        var point = target.transform.position;
+        var damage = weapon.GetDamage();
+        var skill = (target is TreeBase || target is TreeLog) && damage.m_chop > 0f ? Skills.SkillType.WoodCutting : (target is MineRock || target is MineRock5) && damage.m_pickaxe > 0f ? Skills.SkillType.Pickaxes : weapon.m_shared.m_skillType;
+        var hit = new HitData { m_damage = damage, m_skill = skill, m_toolTier = weapon.m_shared.m_toolTier, m_point = point, m_ranged = weapon.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow };
         hit.m_dir = (point - attacker.transform.position).normalized;
         hit.SetAttacker(attacker);
         return hit;

@@ -74,7 +74,8 @@ namespace AlreLio.Tests
                 "click Berserker; screen; click TreeNode_class.Berserker.defense.1; screen; click Warrior; click TreeNode_attack.active1; screen"));
             Assert.Contains("button TreeNode_class.Berserker.defense.1", screens[0]);
             Assert.DoesNotContain("TreeNode_attack.power.star1", screens[0]);
-            Assert.DoesNotContain(": ATTACK\n", screens[0]);
+            Assert.Contains("text Attack: ATTACK - Berserker", screens[0]);
+            Assert.Contains("button TreeNode_attack.awake1a", screens[0]);
             Assert.Contains("text Details: Berserker Health 1  |  Defense / Star  |  Rank 0/3  |  Cost 1 SP / +1 maximum health per rank.", screens[1]);
             Assert.Contains("button TreeNode_attack.power.star1", screens[2]);
             Assert.DoesNotContain("TreeNode_class.Berserker", screens[2]);

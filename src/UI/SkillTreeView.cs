@@ -377,10 +377,10 @@ namespace AlreLio.UI
 
         /// <summary>
         /// A node belongs on the current tab when visible, of exactly the selected tier, in the
-        /// selected class path (or classless), and not in the Attack column on awakened tiers.
+        /// selected class path (or classless).
         /// </summary>
         private bool OnSelectedTab(TreeNode node)
-            => Visible(node) && node.MinimumTier == _selectedTier && (_selectedTier == AwakeningTier.Base || node.Branch != TreeBranch.Attack)
+            => Visible(node) && node.MinimumTier == _selectedTier
                && (node.ClassId.Length == 0 || node.ClassId == _tabClassId);
 
         /// <summary>
@@ -434,11 +434,6 @@ namespace AlreLio.UI
             {
                 foreach (var column in _columns)
                 {
-                    // On awakened tiers the Attack column is hidden because its content is shown
-                    // through class-specific columns.
-                    bool visible = _selectedTier == AwakeningTier.Base || column.Key != TreeBranch.Attack;
-                    column.Value.gameObject.SetActive(visible);
-                    _columnTitles[column.Key].gameObject.SetActive(visible);
                     _columnTitles[column.Key].rectTransform.anchoredPosition = new Vector2(TabColumnX(column.Key), 390f);
                     _columnTitles[column.Key].text = column.Key == TreeBranch.Attack && (_tabClassId == "Berserker" || _tabClassId == "Warlord" || _tabClassId == "Immortal")
                         ? "ATTACK - " + _tabClassId
@@ -451,9 +446,6 @@ namespace AlreLio.UI
                         : _tabClassId == "Ranger" || _tabClassId == "Beastmaster" || _tabClassId == "Marksman" || _tabClassId == "Assassin" || _tabClassId == "Duelist" || _tabClassId == "Trickster" || _tabClassId == "Pathfinder" || _tabClassId == "BeastLord" || _tabClassId == "Sharpshooter" || _tabClassId == "Windrunner" || _tabClassId == "PrimalKing" || _tabClassId == "Deadeye" || _tabClassId == "Shadowblade" || _tabClassId == "Blademaster" || _tabClassId == "Phantom" || _tabClassId == "NightReaper" || _tabClassId == "SwordSaint" || _tabClassId == "VoidWalker"
                         ? (column.Key == TreeBranch.Attack ? (_tabClassId == "Beastmaster" || _tabClassId == "BeastLord" || _tabClassId == "PrimalKing" ? "AGILITY/DEFENSE - " + _tabClassId : "AGILITY - " + _tabClassId) : (tabPath?.DisplayColumn(column.Key) ?? column.Key).ToString().ToUpperInvariant())
                         : column.Key.ToString().ToUpperInvariant();
-                    // Hidden columns get a title update but no layer, so Layer must never be asked
-                    // for their nodes.
-                    if (!visible) continue;
                     string layerId = column.Key + ":" + _selectedTier;
                     // Active nodes appear only if a skill of this tier and class maps to them, so
                     // unrelated classes' actives are filtered out.

@@ -191,7 +191,7 @@ internal sealed class SkillLoadoutService
     /// reused. Index order (AttackSlot1, AttackSlot2, SkillSlot3, SkillSlot4) must match slot
     /// indexes 0-3.
     /// </summary>
-    ConfigEntry<string>[] Entries(ClassState state) => _attackBindings.TryGetValue(Key(state), out var existing) ? existing : (_attackBindings[Key(state)] = new[] { _config.Bind(Section(state), "AttackSlot1", "", "Role-restricted learned skill ID assigned to Mouse 5."), _config.Bind(Section(state), "AttackSlot2", "", "Role-restricted learned skill ID assigned to Mouse 4."), _config.Bind(Section(state), "SkillSlot3", "", "Role-restricted learned skill ID assigned to Blocking + Mouse 5."), _config.Bind(Section(state), "SkillSlot4", "", "Role-restricted learned skill ID assigned to Blocking + Mouse 4.") });
+    ConfigEntry<string>[] Entries(ClassState state) => _attackBindings.TryGetValue(Key(state), out var existing) ? existing : (_attackBindings[Key(state)] = new[] { _config.Bind(Section(state), "AttackSlot1", "", "Role-restricted learned skill ID assigned to Mouse 4."), _config.Bind(Section(state), "AttackSlot2", "", "Role-restricted learned skill ID assigned to Mouse 5."), _config.Bind(Section(state), "SkillSlot3", "", "Role-restricted learned skill ID assigned to Blocking + Mouse 4."), _config.Bind(Section(state), "SkillSlot4", "", "Role-restricted learned skill ID assigned to Blocking + Mouse 5.") });
     /// <summary>
     /// A non-empty branch is used as the key, otherwise the lower-cased family, so each branch gets
     /// its own config section.

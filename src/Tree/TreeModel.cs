@@ -98,22 +98,22 @@ namespace AlreLio.Tree
                 TreeBranch.Attack, TreeNodeKind.Active, 1, 4, "attack.star8", upperRequirement, 8, "", 0,
                 AwakeningTier.Base, legacy ? 0f : 0.6f));
             nodes.Add(new TreeNode("defense.active2", "Base Defense",
-                "Unlock the class defensive skill for Blocking + Mouse 5.", TreeBranch.Defense,
+                "Unlock the class defensive skill for Blocking + Mouse 4.", TreeBranch.Defense,
                 TreeNodeKind.Active, 1, 4, "defense.star2", baseRequirement, 2));
-            // Blocking + Mouse 4 utility under Defense exists only in the legacy column layout.
+            // Blocking + Mouse 5 utility under Defense exists only in the legacy column layout.
             // The current layout places utility under Agility.
             if (_legacyColumns)
             {
-                nodes.Add(new TreeNode("defense.active4", "Base Utility", "Unlock the class utility skill for Blocking + Mouse 4.",
+                nodes.Add(new TreeNode("defense.active4", "Base Utility", "Unlock the class utility skill for Blocking + Mouse 5.",
                     TreeBranch.Defense, TreeNodeKind.Active, 1, 4, "defense.star8", upperRequirement, 8));
             }
             if (_legacyColumns)
             {
-                nodes.Add(new TreeNode("agility.active2", "Base Defense", "Hunter/Rogue defensive skill for Blocking + Mouse 5.",
+                nodes.Add(new TreeNode("agility.active2", "Base Defense", "Hunter/Rogue defensive skill for Blocking + Mouse 4.",
                     TreeBranch.Agility, TreeNodeKind.Active, 1, 4,
                     "agility.star2", baseRequirement, 2));
             }
-            nodes.Add(new TreeNode("agility.active4", "Base Utility", "Unlock the class movement/utility skill for Blocking + Mouse 4.",
+            nodes.Add(new TreeNode("agility.active4", "Base Utility", "Unlock the class movement/utility skill for Blocking + Mouse 5.",
                 TreeBranch.Agility, TreeNodeKind.Active, 1, 4, "agility.star8", upperRequirement, 8));
             nodes.Add(new TreeNode("attack.awake1a", "First Awake Attack I", "Unlock the first class-branch attack at MMO level 20+.", TreeBranch.Attack, TreeNodeKind.Active, 1, 4, "attack.active3", 30, 11, "", 0, AwakeningTier.FirstAwake));
             nodes.Add(new TreeNode("attack.awake1b", "First Awake Attack II", "Unlock the second class-branch attack at MMO level 20+.", TreeBranch.Attack, TreeNodeKind.Active, 1, 4, "attack.active3", 30, 12, "", 0, AwakeningTier.FirstAwake));

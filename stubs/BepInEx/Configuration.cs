@@ -113,7 +113,6 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public IDictionary<ConfigDefinition, string> OrphanedEntries => _orphaned;
         public IEnumerable<ConfigDefinition> Keys => _entries.Keys;
         public int Count => _entries.Count;
 
@@ -224,9 +223,6 @@ namespace BepInEx.Configuration
         public KeyCode MainKey => _keys == null || _keys.Length == 0 ? KeyCode.None : _keys[0];
         public IEnumerable<KeyCode> Modifiers => _keys?.Skip(1) ?? Enumerable.Empty<KeyCode>();
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && Modifiers.All(Input.GetKey);
-        public string Serialize() => string.Join(" + ", (_keys ?? new[] { KeyCode.None }).Select(k => k.ToString()));
         public static KeyboardShortcut Deserialize(string str)
         {
             try

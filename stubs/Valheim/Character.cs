@@ -48,14 +48,10 @@ public class Character : MonoBehaviour, IDestructible
     public GameObject GetVisual() => m_visual;
     public virtual bool IsPlayer() => false;
     public bool IsTamed() => m_tamed;
-    public BaseAI GetBaseAI() => GetComponent<BaseAI>();
     public float GetHealth() => m_health;
     public virtual float GetMaxHealth() => m_maxHealth;
-    public void SetMaxHealth(float health) { m_maxHealth = health; m_health = Mathf.Min(m_health, health); }
-    public float GetHealthPercentage() => m_health / Mathf.Max(1f, GetMaxHealth());
     public virtual bool IsDead() => m_health <= 0f;
     public bool IsStaggering() => Time.time < m_staggerUntil;
-    public Character GetLastAttacker() => m_lastAttacker;
     public float GetRadius() { var c = GetComponent<CapsuleCollider>(); return c != null ? c.radius : 0.5f; }
     public float GetHeight() { var c = GetComponent<CapsuleCollider>(); return c != null ? c.height : 1.8f; }
     public Vector3 GetCenterPoint() => transform.position + Vector3.up * (GetHeight() * 0.5f);
@@ -110,8 +106,6 @@ public class Humanoid : Character
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetCurrentWeapon() =>
         m_rightItem != null && m_rightItem.IsWeapon() ? m_rightItem : m_leftItem != null && m_leftItem.IsWeapon() ? m_leftItem : m_unarmedWeapon;
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
     public bool InAttack() => Time.time < m_attackUntil;
     public bool IsBlocking() => m_blocking && !InAttack() && (GetCurrentWeapon() != null && GetCurrentWeapon() != m_unarmedWeapon || m_leftItem?.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield);
@@ -131,14 +125,6 @@ public class Humanoid : Character
         else return false;
         item.m_equipped = true;
         return true;
-    }
-    public void UnequipItem(ItemDrop.ItemData item)
-    {
-        if (item == null) return;
-        if (m_rightItem == item) m_rightItem = null;
-        if (m_leftItem == item) m_leftItem = null;
-        if (m_ammoItem == item) m_ammoItem = null;
-        item.m_equipped = false;
     }
     private static void Unequip(ItemDrop.ItemData item) { if (item != null) item.m_equipped = false; }
 
@@ -204,7 +190,6 @@ public class Player : Humanoid
     public void SetPlayerID(long id, string name) { m_playerID = id; m_playerName = name; }
     public string GetPlayerName() => m_playerName;
     public bool IsPVPEnabled() => m_pvp;
-    public void SetPVP(bool enabled) => m_pvp = enabled;
     public bool InDodge() => Time.time < m_dodgeUntil;
     public bool IsTeleporting() => m_teleporting;
     public bool InCutscene() => m_inCutscene;
@@ -216,7 +201,6 @@ public class Player : Humanoid
         var flat = new Vector3(dir.x, 0f, dir.z);
         if (flat.sqrMagnitude > 1e-6f) transform.rotation = Quaternion.LookRotation(flat);
     }
-    public Vector3 GetMoveDir() => m_moveDir;
 
     /// <summary>Food: what the eaten foods add to the base health, stamina and eitr.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -236,7 +220,6 @@ public class Player : Humanoid
     public void UseEitr(float v) { if (v <= 0f) return; m_eitr = Mathf.Max(0f, m_eitr - v); m_lastEitrUse = Time.time; }
     public float GetMaxCarryWeight() { float limit = m_maxCarryWeight; m_seman.ModifyMaxCarryWeight(limit, ref limit); return limit; }
     public List<KeyValuePair<string, string>> GetKnownTexts() => m_knownTexts;
-    public void AddKnownText(string label, string text) { if (!m_knownTexts.Any(k => k.Key == label)) m_knownTexts.Add(new KeyValuePair<string, string>(label, text)); }
     public float GetRunSpeedFactor() { float speed = 1f; m_seman.ModifySpeed(1f, ref speed, this, m_moveDir); return speed; }
 
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
@@ -386,7 +369,7 @@ public class HitData
 {
     public DamageTypes m_damage;
     public Vector3 m_point, m_dir;
-    public float m_pushForce, m_backstabBonus = 1f, m_staggerMultiplier = 1f;
+    public float m_pushForce, m_staggerMultiplier = 1f;
     public bool m_dodgeable = true, m_blockable = true, m_ranged;
     public int m_toolTier;
     public Skills.SkillType m_skill;
@@ -407,7 +390,6 @@ public class StatusEffect : ScriptableObject
 {
     public string m_name = "";
     public string m_category = "";
-    public string m_tooltip = "";
     public Sprite m_icon;
     public float m_ttl;
     public bool m_hidden;
@@ -423,8 +405,6 @@ public class StatusEffect : ScriptableObject
     public virtual bool CanAdd(Character character) => true;
     public void ResetTime() => m_time = 0f;
     public float GetRemaningTime() => m_ttl - m_time;
-    public float GetDuration() => m_time;
-    public Character GetCharacter() => m_character;
     public virtual void ModifyStaminaRegen(ref float staminaRegen) { }
     public virtual void ModifyHealthRegen(ref float regenMultiplier) { }
     public virtual void ModifyEitrRegen(ref float eitrRegen) { }
@@ -466,7 +446,6 @@ public class SEMan
         return true;
     }
     public bool RemoveStatusEffect(int nameHash, bool quiet = false) => RemoveStatusEffect(GetStatusEffect(nameHash), quiet);
-    public void RemoveAllStatusEffects(bool quiet = false) { foreach (var se in m_statusEffects.ToList()) RemoveStatusEffect(se, quiet); }
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
     public bool HaveStatusEffect(StatusEffect se) => se != null && m_statusEffects.Contains(se);
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.FirstOrDefault(se => se.NameHash() == nameHash);

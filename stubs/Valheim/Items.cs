@@ -15,14 +15,6 @@ public class ItemDrop : MonoBehaviour
         if (m_itemData.m_dropPrefab == null) m_itemData.m_dropPrefab = ObjectDB.instance?.GetItemPrefab(Utils.GetPrefabName(gameObject));
     }
 
-    /// <summary>Spawns an item in the world as the game drops it.</summary>
-    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
-    {
-        var drop = Instantiate(item.m_dropPrefab, position, rotation).GetComponent<ItemDrop>();
-        drop.m_itemData = item.Clone();
-        drop.m_itemData.m_stack = amount;
-        return drop;
-    }
 
     [Serializable]
     public class ItemData
@@ -50,12 +42,10 @@ public class ItemDrop : MonoBehaviour
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
             public PieceTable m_buildPieces;
-            public Sprite[] m_icons = Array.Empty<Sprite>();
         }
 
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
-        public int m_quality = 1;
         public bool m_equipped;
         public GameObject m_dropPrefab;
 
@@ -64,7 +54,6 @@ public class ItemDrop : MonoBehaviour
             m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft ||
             m_shared.m_itemType == ItemType.Bow || m_shared.m_itemType == ItemType.Torch;
         public DamageTypes GetDamage() => m_shared.m_damages.Clone();
-        public float GetWeight() => m_shared.m_weight * m_stack;
         public override string ToString() => $"{m_shared.m_name} x{m_stack}{(m_equipped ? " (equipped)" : "")}";
     }
 }
@@ -76,7 +65,6 @@ public class Inventory
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
-    public bool HaveItem(string name) => CountItems(name) > 0;
     public ItemDrop.ItemData GetItem(string name) => m_inventory.FirstOrDefault(i => i.m_shared.m_name == name);
 
     /// <summary>Adds a stack, topping up stacks of the same item first.</summary>
@@ -134,8 +122,6 @@ public class Inventory
 [Serializable]
 public class Attack
 {
-    public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
-    public AttackType m_attackType = AttackType.Horizontal;
     public string m_attackAnimation = "";
     public float m_attackStamina = 10f;
     public float m_attackEitr;
@@ -182,14 +168,11 @@ public class Projectile : MonoBehaviour
 {
     public DamageTypes m_damage;
     public float m_ttl = 4f;
-    public float m_gravity;
-    public GameObject m_spawnOnHit;
 }
 
 public class Aoe : MonoBehaviour
 {
     public DamageTypes m_damage;
-    public float m_radius = 4f;
     public float m_ttl = 4f;
 }
 

@@ -20,7 +20,6 @@ public class ZDO
 {
     public enum ObjectType { Default, Prioritized, Solid, Terrain }
     private static uint s_nextID;
-    public readonly uint m_uid = ++s_nextID;
     private long m_owner;
     private readonly Dictionary<string, object> m_values = new Dictionary<string, object>();
     public ObjectType Type { get; set; }
@@ -39,11 +38,8 @@ public class ZDO
     public void Set(string name, Quaternion value) => m_values[name] = value;
     public float GetFloat(string name, float defaultValue = 0f) => m_values.TryGetValue(name, out var v) && v is float f ? f : defaultValue;
     public int GetInt(string name, int defaultValue = 0) => m_values.TryGetValue(name, out var v) && v is int i ? i : defaultValue;
-    public long GetLong(string name, long defaultValue = 0) => m_values.TryGetValue(name, out var v) && v is long l ? l : defaultValue;
     public bool GetBool(string name, bool defaultValue = false) => m_values.TryGetValue(name, out var v) && v is bool b ? b : defaultValue;
     public string GetString(string name, string defaultValue = "") => m_values.TryGetValue(name, out var v) && v is string s ? s : defaultValue;
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => m_values.TryGetValue(name, out var v) && v is Vector3 p ? p : defaultValue;
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => m_values.TryGetValue(name, out var v) && v is Quaternion q ? q : defaultValue;
 }
 
 public class ZNetView : MonoBehaviour
@@ -52,7 +48,6 @@ public class ZNetView : MonoBehaviour
     public static bool m_forceDisableInit;
     public bool m_persistent;
     public ZDO.ObjectType m_type;
-    public bool m_distant;
     private ZDO m_zdo;
     private readonly Dictionary<string, Delegate> m_functions = new Dictionary<string, Delegate>();
 
@@ -72,7 +67,6 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null;
     public ZDO GetZDO() => m_zdo;
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
-    public void ClaimOwnership() { if (m_zdo != null) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public void Destroy() => ZNetScene.instance?.Destroy(gameObject);
 
     public void Register(string name, Action<long> f) => m_functions[name] = f;
@@ -148,10 +142,8 @@ public class ZSyncAnimation : MonoBehaviour
     public void SetFloat(string name, float value) => Animator?.SetFloat(name, value);
     public void SetBool(string name, bool value) => Animator?.SetBool(name, value);
     public void SetInt(string name, int value) => Animator?.SetInteger(name, value);
-    public void SetSpeed(float speed) { if (Animator != null) Animator.speed = speed; }
 }
 
 public class ZSyncTransform : MonoBehaviour
 {
-    public bool m_syncPosition = true, m_syncRotation = true, m_syncScale;
 }

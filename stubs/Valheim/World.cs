@@ -24,7 +24,6 @@ public class Piece : MonoBehaviour
     public Requirement[] m_resources = Array.Empty<Requirement>();
     private long m_creator;
     public void SetCreator(long uid) => m_creator = uid;
-    public long GetCreator() => m_creator;
 }
 
 /// <summary>A build tool's table of placeable pieces (the Hammer's is "_HammerPieceTable").</summary>
@@ -174,7 +173,6 @@ public class Localization
     {
         ["KEY_Use"] = "E", ["inventory_pickup"] = "Pick up", ["msg_missingrequirement"] = "Missing requirements"
     };
-    public void AddWord(string key, string text) => m_translations[key] = text;
     public string Localize(string text)
     {
         if (string.IsNullOrEmpty(text)) return text ?? "";
@@ -222,7 +220,6 @@ public abstract class Terminal
 {
     protected bool m_focused;
     public bool HasFocus() => m_focused;
-    public void SetFocus(bool focused) => m_focused = focused;
 }
 
 public class Console : Terminal

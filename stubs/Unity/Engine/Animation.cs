@@ -15,7 +15,6 @@ namespace UnityEngine
         public AnimatorControllerParameterType type { get; set; }
         public int nameHash => Animator.StringToHash(name);
         public float defaultFloat { get; set; }
-        public int defaultInt { get; set; }
         public bool defaultBool { get; set; }
     }
 
@@ -27,8 +26,6 @@ namespace UnityEngine
         public int shortNameHash { get; internal set; }
         public float normalizedTime { get; internal set; }
         public float length { get; internal set; }
-        public bool IsName(string name) => Animator.StringToHash(name) == shortNameHash;
-        public bool IsTag(string tag) => false;
     }
 
     public sealed class Animator : Behaviour
@@ -44,12 +41,7 @@ namespace UnityEngine
         private float _stateSince;
 
         public float speed { get; set; } = 1f;
-        public bool applyRootMotion { get; set; }
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public AnimatorControllerParameter[] parameters => Parameters.ToArray();
-        public int parameterCount => Parameters.Count;
-        public bool isInitialized => true;
-        public int layerCount => 1;
 
         public static int StringToHash(string name)
         {
@@ -73,24 +65,17 @@ namespace UnityEngine
         public void SetTrigger(int id) => _triggers.Add(id);
         public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
         public void ResetTrigger(int id) => _triggers.Remove(id);
-        /// <summary>Whether a trigger is set and not yet consumed (the controller consumes it on its next update).</summary>
-        public bool IsTriggerSet(string name) => _triggers.Contains(StringToHash(name));
         private AnimatorControllerParameter Default(int id) => Parameters.FirstOrDefault(p => p.nameHash == id);
 
         public bool HasState(int layerIndex, int stateID) => States.Any(s => StringToHash(s) == stateID);
         public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1) { _state = stateHashName; _stateSince = Time.time; }
         public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1) => CrossFade(StringToHash(stateName), normalizedTransitionDuration, layer);
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1) => CrossFade(stateName, fixedTransitionDuration, layer);
         public void Play(string stateName, int layer = -1, float normalizedTime = 0f) => CrossFade(stateName, 0f, layer);
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = 0f) => CrossFade(stateNameHash, 0f, layer);
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new AnimatorStateInfo { shortNameHash = _state, fullPathHash = _state, normalizedTime = Time.time - _stateSince, length = 1f };
-        public bool IsInTransition(int layerIndex) => false;
-        public Transform GetBoneTransform(HumanBodyBones bone) => null;
         public void Update(float deltaTime) { }
         /// <summary>The controller's step each frame, after the scripts' Update: a set trigger that names one of its states moves it into that state and is used up.</summary>
         private void LateUpdate() { foreach (var state in States) if (_triggers.Remove(StringToHash(state))) CrossFade(state, 0f); }
-        public void Rebind() { _floats.Clear(); _bools.Clear(); _ints.Clear(); _triggers.Clear(); }
     }
 
-    public enum HumanBodyBones { Hips = 0, Head = 10, LeftHand = 17, RightHand = 18 }
 }

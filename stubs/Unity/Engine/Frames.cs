@@ -49,17 +49,11 @@ namespace UnityEngine
         private static int _frames;
         internal static void Advance(float dt) { _time += dt; deltaTime = dt; _frames++; }
         public static float time => _time;
-        public static float timeSinceLevelLoad => _time;
         public static float deltaTime { get; private set; }
         public static float unscaledTime => _time;
         public static float unscaledDeltaTime => deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => _time;
-        public static float timeScale { get; set; } = 1f;
-        public static int frameCount => _frames;
-        public static float realtimeSinceStartup => _time;
         public static double realtimeSinceStartupAsDouble => _time;
-        public static double timeAsDouble => _time;
     }
 
     public enum KeyCode
@@ -85,22 +79,12 @@ namespace UnityEngine
         internal static void EndFrame() { Up.Clear(); Up.UnionWith(Tapped); Tapped.Clear(); Down.Clear(); }
         public static bool GetKey(KeyCode key) => Held.Contains(key) || Tapped.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => Up.Contains(key) && !GetKey(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool anyKey => Held.Count > 0 || Tapped.Count > 0;
-        public static bool anyKeyDown => Down.Count > 0;
-        public static Vector3 mousePosition { get; set; } = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
-        public static Vector2 mouseScrollDelta => Vector2.zero;
-        public static float GetAxis(string axisName) => 0f;
     }
 
     public static class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi => 96f;
     }
 
     public static class Application
@@ -108,9 +92,6 @@ namespace UnityEngine
         public static bool isPlaying => true;
         public static bool isBatchMode { get; set; }
         public static string version => "stand-in";
-        public static string dataPath => Environment.CurrentDirectory;
-        public static string persistentDataPath => Environment.CurrentDirectory;
-        public static void Quit() { }
     }
 
     public static class Debug
@@ -119,7 +100,5 @@ namespace UnityEngine
         public static void LogWarning(object message) => Console.WriteLine("[Warning] " + message);
         public static void LogError(object message) => Console.WriteLine("[Error] " + message);
         public static void LogException(Exception exception) => Console.WriteLine("[Exception] " + exception);
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f) { }
     }
 }

@@ -156,7 +156,6 @@ namespace UnityEngine
         public bool activeSelf => _active;
         public bool activeInHierarchy => !destroyed && _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public GameObject gameObject => this;
-        public bool isStatic { get; set; }
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { Awaken(); }
@@ -338,7 +337,6 @@ namespace UnityEngine
     {
         internal readonly List<Coroutine> Routines = new List<Coroutine>();
         public bool didAwake => Awoken;
-        public bool didStart => _started;
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             var c = new Coroutine(this, routine);
@@ -351,8 +349,6 @@ namespace UnityEngine
         public void StopAllCoroutines() { foreach (var c in Routines.ToList()) c.Done = true; Routines.Clear(); }
         public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time));
         private IEnumerator InvokeLater(string methodName, float time) { yield return new WaitForSeconds(time); Messages.Send(this, methodName); }
-        public void CancelInvoke() { }
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class YieldInstruction { }
@@ -442,9 +438,6 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene { public string name { get; internal set; } public bool isLoaded => true; }
-    public static class SceneManager
-    {
-        public static Scene GetActiveScene() => new Scene { name = "main" };
-    }
+    /// <summary>Unity's scene manager; the plug-in names the namespace and calls none of it.</summary>
+    public static class SceneManager { }
 }

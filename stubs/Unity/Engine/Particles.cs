@@ -40,9 +40,6 @@ namespace UnityEngine
         public ColorBySpeedModule colorBySpeed => new ColorBySpeedModule(this);
         public SubEmittersModule subEmitters => new SubEmittersModule(this);
         public bool isPlaying => _playing && !destroyed;
-        public bool isEmitting => _emitting && isPlaying;
-        public bool isStopped => !_playing;
-        public bool isPaused => false;
         public int particleCount => _count;
         public float time { get => _playing ? Time.time - _startedAt : 0f; set { } }
 
@@ -72,13 +69,11 @@ namespace UnityEngine
         }
         public void Emit(int count) { _count = Mathf.Min(_maxParticles, _count + count); if (!_playing) { _playing = true; _startedAt = Time.time; } }
         public void Emit(EmitParams emitParams, int count) => Emit(count);
-        public void Simulate(float t, bool withChildren = true, bool restart = true) { }
-        public bool IsAlive(bool withChildren = true) => _playing && (_loop || Time.time - _startedAt < _duration + _startLifetime.constantMax);
         public int GetParticles(Particle[] particles) => Mathf.Min(_count, particles?.Length ?? 0);
         public void SetParticles(Particle[] particles, int size) { _count = Mathf.Min(size, _maxParticles); }
 
         public struct EmitParams { public Vector3 position { get; set; } public Vector3 velocity { get; set; } public Color32 startColor { get; set; } public float startSize { get; set; } public float startLifetime { get; set; } }
-        public struct Particle { public Vector3 position { get; set; } public Vector3 velocity { get; set; } public Color32 startColor { get; set; } public float startSize { get; set; } public float remainingLifetime { get; set; } public float startLifetime { get; set; } }
+        public struct Particle { public Color32 startColor { get; set; } }
 
         public struct MinMaxGradient
         {
@@ -119,21 +114,13 @@ namespace UnityEngine
             internal MainModule(ParticleSystem p) { _p = p; }
             public MinMaxGradient startColor { get => _p._startColor; set => _p._startColor = value; }
             public MinMaxCurve startSpeed { get => _p._startSpeed; set => _p._startSpeed = value; }
-            public float startSpeedMultiplier { get => _p._startSpeed.constant; set => _p._startSpeed = value; }
             public MinMaxCurve startLifetime { get => _p._startLifetime; set => _p._startLifetime = value; }
-            public float startLifetimeMultiplier { get => _p._startLifetime.constant; set => _p._startLifetime = value; }
             public MinMaxCurve startSize { get => _p._startSize; set => _p._startSize = value; }
-            public float startSizeMultiplier { get => _p._startSize.constant; set => _p._startSize = value; }
-            public MinMaxCurve startRotation { get => _p._startRotation; set => _p._startRotation = value; }
             public MinMaxCurve gravityModifier { get => _p._gravityModifier; set => _p._gravityModifier = value; }
-            public float gravityModifierMultiplier { get => _p._gravityModifier.constant; set => _p._gravityModifier = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => _p._simulationSpace; set => _p._simulationSpace = value; }
-            public ParticleSystemScalingMode scalingMode { get => _p._scalingMode; set => _p._scalingMode = value; }
             public bool loop { get => _p._loop; set => _p._loop = value; }
             public bool playOnAwake { get => _p._playOnAwake; set => _p._playOnAwake = value; }
             public float duration { get => _p._duration; set => _p._duration = value; }
-            public float simulationSpeed { get => _p._simulationSpeed; set => _p._simulationSpeed = value; }
-            public int maxParticles { get => _p._maxParticles; set => _p._maxParticles = value; }
         }
 
         public struct EmissionModule
@@ -142,7 +129,6 @@ namespace UnityEngine
             internal EmissionModule(ParticleSystem p) { _p = p; }
             public bool enabled { get => _p._emissionEnabled; set => _p._emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => _p._rateOverTime; set => _p._rateOverTime = value; }
-            public float rateOverTimeMultiplier { get => _p._rateOverTime.constant; set => _p._rateOverTime = value; }
         }
 
         public struct ShapeModule
@@ -175,7 +161,6 @@ namespace UnityEngine
             public MinMaxCurve x { get => _p._velX; set => _p._velX = value; }
             public MinMaxCurve y { get => _p._velY; set => _p._velY = value; }
             public MinMaxCurve z { get => _p._velZ; set => _p._velZ = value; }
-            public MinMaxCurve speedModifier { get => _p._speedModifier; set => _p._speedModifier = value; }
             public ParticleSystemSimulationSpace space { get => _p._simulationSpace; set { } }
         }
 
@@ -193,7 +178,6 @@ namespace UnityEngine
             internal SubEmittersModule(ParticleSystem p) { _p = p; }
             public int subEmittersCount => _p._subEmitters.Count;
             public ParticleSystem GetSubEmitterSystem(int index) => _p._subEmitters[index];
-            public void AddSubEmitter(ParticleSystem subEmitter) => _p._subEmitters.Add(subEmitter);
         }
 
         public struct TrailModule
@@ -210,8 +194,6 @@ namespace UnityEngine
     {
         public ParticleSystemRenderMode renderMode { get; set; }
         public Material trailMaterial { get; set; }
-        public float minParticleSize { get; set; }
-        public float maxParticleSize { get; set; } = 0.5f;
         public Mesh mesh { get; set; }
     }
 }

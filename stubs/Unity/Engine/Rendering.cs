@@ -9,10 +9,7 @@ namespace UnityEngine
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum RenderTextureFormat { ARGB32, Default = 7 }
     public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
     public enum GradientMode { Blend, Fixed }
 
     public class Shader : Object
@@ -20,7 +17,6 @@ namespace UnityEngine
         private static readonly Dictionary<string, Shader> Known = new Dictionary<string, Shader>();
         /// <summary>Every shader name is known: a renderer is not rebuilt here.</summary>
         public static Shader Find(string name) { if (!Known.TryGetValue(name, out var s)) Known[name] = s = new Shader { name = name }; return s; }
-        public static int PropertyToID(string name) => name.GetHashCode();
     }
 
     public class Material : Object
@@ -45,8 +41,6 @@ namespace UnityEngine
         public bool HasProperty(string n) => true;
         public void EnableKeyword(string k) => _keywords.Add(k);
         public void DisableKeyword(string k) => _keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
-        public void SetOverrideTag(string tag, string value) { }
     }
 
     public sealed class MaterialPropertyBlock
@@ -58,7 +52,6 @@ namespace UnityEngine
         public float GetFloat(string n) => _values.TryGetValue(n, out var v) && v is float f ? f : 0f;
         public void SetVector(string n, Vector4 value) => _values[n] = value;
         public void Clear() => _values.Clear();
-        public bool isEmpty => _values.Count == 0;
         internal void CopyTo(MaterialPropertyBlock other) { other._values.Clear(); foreach (var kv in _values) other._values[kv.Key] = kv.Value; }
     }
 
@@ -79,9 +72,6 @@ namespace UnityEngine
         public static Texture2D whiteTexture => _white ??= new Texture2D(4, 4) { name = "UnityWhite" };
         /// <summary>Sets the size, as a decoded image does (used by ImageConversion).</summary>
         public bool Reinitialize(int w, int h) { width = w; height = h; return true; }
-        public void SetPixel(int x, int y, Color color) { }
-        public void SetPixels(Color[] colors) { }
-        public Color GetPixel(int x, int y) => Color.white;
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true) { }
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
@@ -107,7 +97,6 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public Vector4 border { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
@@ -124,8 +113,6 @@ namespace UnityEngine
         public Font() { }
         public Font(string name) { this.name = name; }
         public int fontSize { get; set; } = 14;
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
-        public static string[] GetOSInstalledFontNames() => new[] { "Arial" };
     }
 
     public static class Resources
@@ -148,14 +135,7 @@ namespace UnityEngine
         public Color[] colors { get; set; } = Array.Empty<Color>();
         public Vector2[] uv { get; set; } = Array.Empty<Vector2>();
         public Bounds bounds { get; set; }
-        public int vertexCount => vertices.Length;
         public void Clear() { vertices = Array.Empty<Vector3>(); triangles = Array.Empty<int>(); colors = Array.Empty<Color>(); uv = Array.Empty<Vector2>(); }
-        public void RecalculateBounds() { if (vertices.Length == 0) { bounds = default; return; } var b = new Bounds(vertices[0], Vector3.zero); foreach (var v in vertices) b.Encapsulate(v); bounds = b; }
-        public void RecalculateNormals() { }
-        public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
-        public void SetColors(List<Color> c) => colors = c.ToArray();
-        public void SetUVs(int channel, List<Vector2> u) => uv = u.ToArray();
-        public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
     }
 
     public sealed class MeshFilter : Component { public Mesh mesh { get; set; } public Mesh sharedMesh { get => mesh; set => mesh = value; } }
@@ -165,21 +145,17 @@ namespace UnityEngine
         private Material[] _materials = { new Material(Shader.Find("Standard")) };
         private MaterialPropertyBlock _block;
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled;
         public Material material { get { if (_materials.Length == 0) _materials = new[] { new Material(Shader.Find("Standard")) }; return _materials[0]; } set => _materials = value == null ? Array.Empty<Material>() : new[] { value }; }
         public Material sharedMaterial { get => material; set => material = value; }
         public Material[] materials { get => _materials; set => _materials = value ?? Array.Empty<Material>(); }
         public Material[] sharedMaterials { get => _materials; set => _materials = value ?? Array.Empty<Material>(); }
         public Bounds bounds => new Bounds(transform.position, Vector3.one);
         public int sortingOrder { get; set; }
-        public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
-        public bool receiveShadows { get; set; } = true;
         public void SetPropertyBlock(MaterialPropertyBlock properties) { _block ??= new MaterialPropertyBlock(); properties.CopyTo(_block); }
         public void GetPropertyBlock(MaterialPropertyBlock dest) { if (_block == null) dest.Clear(); else _block.CopyTo(dest); }
-        public bool HasPropertyBlock() => _block != null;
     }
     public sealed class MeshRenderer : Renderer { }
-    public sealed class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } public Transform[] bones { get; set; } = Array.Empty<Transform>(); public Transform rootBone { get; set; } }
+    public sealed class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } }
     public sealed class LODGroup : Component { public bool enabled { get; set; } = true; }
 
     public sealed class TrailRenderer : Renderer
@@ -192,8 +168,6 @@ namespace UnityEngine
         public Color endColor { get; set; } = Color.white;
         public Gradient colorGradient { get; set; } = new Gradient();
         public bool emitting { get; set; } = true;
-        public float minVertexDistance { get; set; } = 0.1f;
-        public bool autodestruct { get; set; }
         public int numCapVertices { get; set; }
         public int numCornerVertices { get; set; }
         public void Clear() { }
@@ -202,21 +176,15 @@ namespace UnityEngine
     public sealed class LineRenderer : Renderer
     {
         private Vector3[] _positions = new Vector3[2];
-        public int positionCount { get => _positions.Length; set => Array.Resize(ref _positions, value); }
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public Gradient colorGradient { get; set; } = new Gradient();
-        public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
-        public LineTextureMode textureMode { get; set; }
         public int numCapVertices { get; set; }
         public int numCornerVertices { get; set; }
-        public void SetPosition(int index, Vector3 position) => _positions[index] = position;
-        public Vector3 GetPosition(int index) => _positions[index];
-        public void SetPositions(Vector3[] positions) { _positions = (Vector3[])positions.Clone(); }
     }
 
     public sealed class Light : Behaviour
@@ -225,9 +193,6 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public LightShadows shadows { get; set; }
-        public float bounceIntensity { get; set; } = 1f;
     }
 
     public struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color col, float time) { color = col; this.time = time; } }
@@ -263,7 +228,6 @@ namespace UnityEngine
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys ?? Array.Empty<Keyframe>(); }
         public int length => keys.Length;
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) => Linear(timeStart, valueStart, timeEnd, valueEnd);
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => Linear(timeStart, value, timeEnd, value);
         public float Evaluate(float time)
         {
@@ -274,7 +238,6 @@ namespace UnityEngine
                 if (time <= sorted[i].time) return Mathf.Lerp(sorted[i - 1].value, sorted[i].value, (time - sorted[i - 1].time) / Mathf.Max(1e-6f, sorted[i].time - sorted[i - 1].time));
             return sorted[sorted.Length - 1].value;
         }
-        public void AddKey(float time, float value) => keys = keys.Append(new Keyframe(time, value)).ToArray();
     }
 
     public sealed class Camera : Behaviour
@@ -282,21 +245,8 @@ namespace UnityEngine
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.CompareTag("MainCamera"));
         public float fieldOfView { get; set; } = 65f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public int cullingMask { get; set; } = -1;
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
-        public Vector3 WorldToScreenPoint(Vector3 p)
-        {
-            Vector3 local = transform.InverseTransformPoint(p);
-            float f = Screen.height / 2f / Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2f);
-            return local.z == 0f ? new Vector3(Screen.width / 2f, Screen.height / 2f, 0f) : new Vector3(Screen.width / 2f + local.x / local.z * f, Screen.height / 2f + local.y / local.z * f, local.z);
-        }
         public Vector3 ScreenToWorldPoint(Vector3 p) { float f = Screen.height / 2f / Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2f); return transform.TransformPoint(new Vector3((p.x - Screen.width / 2f) / f * p.z, (p.y - Screen.height / 2f) / f * p.z, p.z)); }
         public Vector3 ViewportToWorldPoint(Vector3 p) => ScreenToWorldPoint(new Vector3(p.x * Screen.width, p.y * Screen.height, p.z));
-        public Vector3 WorldToViewportPoint(Vector3 p) { var s = WorldToScreenPoint(p); return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z); }
-        public Ray ScreenPointToRay(Vector3 p) { var w = ScreenToWorldPoint(new Vector3(p.x, p.y, 1f)); return new Ray(transform.position, w - transform.position); }
-        public Ray ViewportPointToRay(Vector3 p) => ScreenPointToRay(new Vector3(p.x * Screen.width, p.y * Screen.height, 0f));
     }
 
     /// <summary>Asset bundles: a file that is not a bundle this stand-in wrote cannot be read, so it loads as null.</summary>
@@ -311,7 +261,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
 }

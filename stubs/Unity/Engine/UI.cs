@@ -10,21 +10,14 @@ namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
 
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
         public bool overrideSorting { get; set; }
         public int sortingOrder { get; set; }
-        public bool pixelPerfect { get; set; }
-        public float scaleFactor { get; set; } = 1f;
         public Camera worldCamera { get; set; }
-        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
-        public Canvas rootCanvas { get { Canvas c = this; for (var t = transform.parent; t != null; t = t.parent) { var p = t.gameObject.GetComponent<Canvas>(); if (p != null) c = p; } return c; } }
-        public static void ForceUpdateCanvases() { }
     }
 
     public sealed class CanvasGroup : Behaviour
@@ -35,12 +28,11 @@ namespace UnityEngine
         public bool ignoreParentGroups { get; set; }
     }
 
-    public sealed class CanvasRenderer : Component { public Color color { get; set; } = Color.white; public void SetColor(Color c) => color = c; public bool cull { get; set; } }
+    public sealed class CanvasRenderer : Component { public Color color { get; set; } = Color.white; public void SetColor(Color c) => color = c; }
 
     public struct UIVertex
     {
         public Vector3 position; public Vector3 normal; public Color32 color; public Vector4 uv0;
-        public static UIVertex simpleVert => new UIVertex { color = Color.white };
     }
 
     public static class RectTransformUtility
@@ -51,16 +43,13 @@ namespace UnityEngine
             localPoint = new Vector2(local.x, local.y);
             return true;
         }
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) =>
-            ScreenPointToLocalPointInRectangle(rect, screenPoint, null, out var p) && rect.rect.Contains(p);
     }
 }
 
 namespace UnityEngine.EventSystems
 {
-    public class UIBehaviour : MonoBehaviour { public virtual bool IsActive() => isActiveAndEnabled; }
+    public class UIBehaviour : MonoBehaviour { }
     public class BaseEventData { }
-    public enum PointerEventDataButton { Left, Right, Middle }
     public class PointerEventData : BaseEventData
     {
         public enum InputButton { Left, Right, Middle }
@@ -68,9 +57,6 @@ namespace UnityEngine.EventSystems
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
         public InputButton button { get; set; }
-        public int clickCount { get; set; } = 1;
-        public GameObject pointerEnter { get; set; }
-        public GameObject pointerPress { get; set; }
     }
     public interface IEventSystemHandler { }
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
@@ -81,9 +67,6 @@ namespace UnityEngine.EventSystems
     public sealed class EventSystem : UIBehaviour
     {
         public static EventSystem current { get; set; }
-        public GameObject currentSelectedGameObject { get; private set; }
-        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
-        public bool IsPointerOverGameObject() => false;
     }
 }
 
@@ -97,7 +80,6 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction call) => _listeners.Add(call);
         public void RemoveListener(UnityAction call) => _listeners.Remove(call);
         public void RemoveAllListeners() => _listeners.Clear();
-        public int GetPersistentEventCount() => 0;
         internal int Count => _listeners.Count;
         public void Invoke() { foreach (var l in _listeners.ToList()) l(); }
     }
@@ -131,10 +113,6 @@ namespace UnityEngine.UI
             if (idx0 < 0 || idx1 < 0 || idx2 < 0 || idx0 >= _verts.Count || idx1 >= _verts.Count || idx2 >= _verts.Count) throw new ArgumentOutOfRangeException(nameof(idx0), "Triangle index out of range.");
             _indices.Add(idx0); _indices.Add(idx1); _indices.Add(idx2);
         }
-        public void AddUIVertexQuad(UIVertex[] verts) { int s = _verts.Count; foreach (var v in verts) _verts.Add(v); AddTriangle(s, s + 1, s + 2); AddTriangle(s + 2, s + 3, s); }
-        public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = _verts[i];
-        public void SetUIVertex(UIVertex vertex, int i) => _verts[i] = vertex;
-        public void FillMesh(Mesh mesh) { mesh.vertices = _verts.Select(v => v.position).ToArray(); mesh.triangles = _indices.ToArray(); }
         public void Dispose() { }
     }
 
@@ -146,7 +124,6 @@ namespace UnityEngine.UI
         public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform ?? (RectTransform)gameObject.AddComponent(typeof(RectTransform));
         public Canvas canvas => GetComponentInParent<Canvas>();
-        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
         public virtual Texture mainTexture => Texture2D.whiteTexture;
         /// <summary>The mesh last built (vertex and triangle counts), for whoever reads what is shown.</summary>
         public int BuiltVertexCount { get; private set; }
@@ -155,8 +132,6 @@ namespace UnityEngine.UI
         protected virtual void OnEnable() => Rebuild();
         protected virtual void OnDisable() { }
         public virtual void SetVerticesDirty() { if (isActiveAndEnabled) Rebuild(); }
-        public virtual void SetMaterialDirty() { }
-        public virtual void SetAllDirty() => SetVerticesDirty();
         public void Rebuild()
         {
             if (gameObject == null) return;
@@ -172,34 +147,27 @@ namespace UnityEngine.UI
             vh.AddVert(new Vector3(r.xMax, r.yMax), color, Vector2.one); vh.AddVert(new Vector3(r.xMax, r.yMin), color, Vector2.right);
             vh.AddTriangle(0, 1, 2); vh.AddTriangle(2, 3, 0);
         }
-        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) { }
-        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { }
     }
 
-    public abstract class MaskableGraphic : Graphic { public bool maskable { get; set; } = true; }
+
+    public abstract class MaskableGraphic : Graphic { }
 
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
         public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum OriginHorizontal { Left, Right }
         public enum Origin360 { Bottom, Right, Top, Left }
         private Sprite _sprite;
         public Sprite sprite { get => _sprite; set { _sprite = value; SetVerticesDirty(); } }
-        public Sprite overrideSprite { get => _sprite; set => sprite = value; }
         public Type type { get; set; }
         public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
         public float fillAmount { get; set; } = 1f;
-        public bool fillClockwise { get; set; } = true;
         public int fillOrigin { get; set; }
         public bool preserveAspect { get; set; }
-        public bool fillCenter { get; set; } = true;
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
         public override Texture mainTexture => _sprite?.texture ?? base.mainTexture;
-        public void SetNativeSize() { if (_sprite != null) rectTransform.sizeDelta = _sprite.rect.size; }
     }
 
-    public class RawImage : MaskableGraphic { public Texture texture { get; set; } public Rect uvRect { get; set; } = new Rect(0, 0, 1, 1); }
 
     public class Text : MaskableGraphic
     {
@@ -207,18 +175,13 @@ namespace UnityEngine.UI
         public string text { get => _text; set { _text = value ?? ""; SetVerticesDirty(); } }
         public Font font { get; set; }
         public int fontSize { get; set; } = 14;
-        public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public bool supportRichText { get; set; } = true;
         public bool resizeTextForBestFit { get; set; }
         public int resizeTextMinSize { get; set; } = 10;
         public int resizeTextMaxSize { get; set; } = 40;
         public HorizontalWrapMode horizontalOverflow { get; set; }
-        public VerticalWrapMode verticalOverflow { get; set; }
         public float lineSpacing { get; set; } = 1f;
-        public bool alignByGeometry { get; set; }
-        public float preferredWidth => _text.Length * fontSize * 0.5f;
-        public float preferredHeight => fontSize * 1.2f * (1 + _text.Count(c => c == '\n'));
         protected override void OnPopulateMesh(VertexHelper vh)
         {
             vh.Clear();
@@ -270,59 +233,26 @@ namespace UnityEngine.UI
         public virtual void OnPointerClick(PointerEventData eventData) { if (isActiveAndEnabled && IsInteractable()) onClick.Invoke(); }
     }
 
-    public class Toggle : Selectable { public bool isOn { get; set; } public UnityEvent<bool> onValueChanged { get; } = new UnityEvent<bool>(); }
 
     public abstract class BaseMeshEffect : UIBehaviour { public abstract void ModifyMesh(VertexHelper vh); }
     public class Shadow : BaseMeshEffect
     {
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-        public bool useGraphicAlpha { get; set; } = true;
         public override void ModifyMesh(VertexHelper vh) { }
     }
     public class Outline : Shadow { }
 
-    public class RectMask2D : UIBehaviour { public Vector4 padding { get; set; } public Vector2Int softness { get; set; } }
-    public class Mask : UIBehaviour { public bool showMaskGraphic { get; set; } = true; }
-    public class GraphicRaycaster : UIBehaviour { public bool ignoreReversedGraphics { get; set; } = true; public int blockingMask { get; set; } = -1; }
+    public class RectMask2D : UIBehaviour { }
+    public class GraphicRaycaster : UIBehaviour { }
 
-    public class CanvasScaler : UIBehaviour
-    {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
-        public ScaleMode uiScaleMode { get; set; }
-        public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
-        public ScreenMatchMode screenMatchMode { get; set; }
-        public float matchWidthOrHeight { get; set; }
-        public float scaleFactor { get; set; } = 1f;
-    }
-
-    public abstract class LayoutGroup : UIBehaviour
-    {
-        public RectOffset padding { get; set; } = new RectOffset();
-        public TextAnchor childAlignment { get; set; }
-    }
-    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
-    {
-        public float spacing { get; set; }
-        public bool childForceExpandWidth { get; set; } = true;
-        public bool childForceExpandHeight { get; set; } = true;
-        public bool childControlWidth { get; set; }
-        public bool childControlHeight { get; set; }
-    }
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public class LayoutElement : UIBehaviour { public float minWidth { get; set; } = -1; public float minHeight { get; set; } = -1; public float preferredWidth { get; set; } = -1; public float preferredHeight { get; set; } = -1; public float flexibleWidth { get; set; } = -1; public float flexibleHeight { get; set; } = -1; public bool ignoreLayout { get; set; } }
-    public class ContentSizeFitter : UIBehaviour { public enum FitMode { Unconstrained, MinSize, PreferredSize } public FitMode horizontalFit { get; set; } public FitMode verticalFit { get; set; } }
+    public abstract class LayoutGroup : UIBehaviour { }
     public static class LayoutRebuilder
     {
         public static void MarkLayoutForRebuild(RectTransform rect) { }
-        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
     }
 }
 
 namespace UnityEngine
 {
-    public class RectOffset { public int left { get; set; } public int right { get; set; } public int top { get; set; } public int bottom { get; set; } public RectOffset() { } public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; } }
-    public struct Vector2Int { public int x, y; public Vector2Int(int x, int y) { this.x = x; this.y = y; } }
 }

@@ -80,5 +80,36 @@ namespace AlreLio.Tests
                 Frames.EndFrame();
             }
         }
+
+        [Fact]
+        public void TheBundleRegistryTakesOnlyPrefixedCosmeticsWithoutNetworkOrPhysicsAndOnlyOnce()
+        {
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "alrelio-bundle-" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(dir);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, CustomVfxRegistry.BundleFileName),
+                "UnityFS\nHESS_VFX_rule_test1 ParticleSystem\nrule_test_trail ParticleSystem\nHESS_VFX_rule_net ParticleSystem ZNetView\nHESS_VFX_rule_body ParticleSystem Rigidbody\n");
+            var log = new ManualLogSource("test");
+            var lines = new List<string>();
+            log.LogEvent += (level, data) => { if (level <= LogLevel.Info) lines.Add(data.ToString()); };
+            try
+            {
+                new CustomVfxRegistry(dir, log).Dispose();
+                Assert.Equal(new[]
+                {
+                    "Rejected custom cosmetic 'HESS_VFX_rule_net': RPC-spawned VFX must not contain ZNetView.",
+                    "Rejected custom cosmetic 'HESS_VFX_rule_body': VFX prefabs must not contain physics components.",
+                    "Registered 1 custom visual-only VFX prefabs.",
+                }, lines);
+                Assert.NotNull(Jotunn.Managers.PrefabManager.Instance.GetPrefab("HESS_VFX_rule_test1"));
+                Assert.Null(Jotunn.Managers.PrefabManager.Instance.GetPrefab("rule_test_trail"));
+
+                // Loaded again, the name Jotunn already knows is skipped, not overwritten.
+                lines.Clear();
+                new CustomVfxRegistry(dir, log).Dispose();
+                Assert.Contains("Skipped duplicate custom VFX prefab 'HESS_VFX_rule_test1'.", lines);
+                Assert.Contains("Registered 0 custom visual-only VFX prefabs.", lines);
+            }
+            finally { System.IO.Directory.Delete(dir, true); }
+        }
     }
 }

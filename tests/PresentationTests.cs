@@ -107,6 +107,12 @@ namespace AlreLio.Tests
             Assert.Contains("Could not load custom VFX AssetBundle: " + Path.Combine(bin, "alrelio_assets"), broken);
             Assert.Contains("[message] Shatterstrike!", broken);
             Assert.Contains("vfx_golem_hit_stone", broken);
+
+            // An installed bundle: its cosmetics register, and casting is unchanged.
+            File.WriteAllText(Path.Combine(bin, "alrelio_assets"), "UnityFS\nHESS_VFX_mage_warlock1 ParticleSystem\nHESS_VFX_rogue_duelist2 ParticleSystem\nHESS_VFX_net ZNetView\nHESS_VFX_box BoxCollider\n");
+            string installed = game.Run(cast);
+            Assert.Contains("Registered 2 custom visual-only VFX prefabs.", installed);
+            Assert.Contains("[message] Shatterstrike!", installed);
         }
 
         [Fact]

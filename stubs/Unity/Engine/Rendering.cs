@@ -2,6 +2,7 @@
 // lights, trails, lines and cameras only hold the values set on them.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 
 namespace UnityEngine
@@ -249,12 +250,40 @@ namespace UnityEngine
         public Vector3 ViewportToWorldPoint(Vector3 p) => ScreenToWorldPoint(new Vector3(p.x * Screen.width, p.y * Screen.height, p.z));
     }
 
-    /// <summary>Asset bundles: a file that is not a bundle this stand-in wrote cannot be read, so it loads as null.</summary>
+    /// <summary>Asset bundles. Unity's own bundle format cannot be read here, so this stand-in reads a plain form of
+    /// its own: a file whose first line is "UnityFS" (the signature a real bundle starts with) is a bundle, and each
+    /// further line is one prefab asset, its name followed by the names of the components it carries, if any
+    /// (e.g. "HESS_VFX_mage_warlock1 ParticleSystem"). Any other file loads as null.</summary>
     public sealed class AssetBundle : Object
     {
-        public static AssetBundle LoadFromFile(string path) => null;
-        public T LoadAsset<T>(string name) where T : Object => null;
-        public string[] GetAllAssetNames() => Array.Empty<string>();
+        /// <summary>Loaded prefabs are assets, not scene objects: they wait under an inactive root.</summary>
+        private static GameObject _assets;
+        private readonly Dictionary<string, GameObject> _prefabs = new Dictionary<string, GameObject>();
+
+        public static AssetBundle LoadFromFile(string path)
+        {
+            string[] lines = File.Exists(path) ? File.ReadAllLines(path) : Array.Empty<string>();
+            if (lines.Length == 0 || lines[0].Trim() != "UnityFS") return null;
+            if (_assets == null) { _assets = new GameObject("_AssetBundleAssets", true); _assets.SetActiveRaw(false); }
+            var bundle = new AssetBundle { name = Path.GetFileName(path) };
+            foreach (var words in lines.Skip(1).Select(l => l.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)).Where(w => w.Length > 0))
+            {
+                var prefab = new GameObject(words[0], true);
+                prefab.transform.SetParentRaw(_assets.transform);
+                foreach (var component in words.Skip(1)) prefab.AddComponentRaw(ComponentType(component));
+                bundle._prefabs[words[0]] = prefab;
+            }
+            return bundle;
+        }
+
+        /// <summary>A component named in a bundle line: Unity's own, or the game's (ZNetView).</summary>
+        private static Type ComponentType(string name) =>
+            AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType("UnityEngine." + name) ?? a.GetType(name)).FirstOrDefault(t => t != null && typeof(Component).IsAssignableFrom(t))
+            ?? throw new InvalidDataException("Unknown component in asset bundle: " + name);
+
+        public T LoadAsset<T>(string name) where T : Object => _prefabs.TryGetValue(name, out var prefab) ? prefab as T : null;
+        public string[] GetAllAssetNames() => _prefabs.Keys.ToArray();
+        /// <summary>Loaded prefabs stay alive (only Unload(false) is called).</summary>
         public void Unload(bool unloadAllLoadedObjects) { }
     }
 }

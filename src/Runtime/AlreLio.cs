@@ -346,9 +346,9 @@ internal sealed class PassiveCombatHooks : IDisposable {
     }
     public void Dispose() {
         PassiveSkillEvents.RangedHit -= OnRangedHit; PassiveSkillEvents.DamageTaken -= OnDamageTaken;
-        // Clears the static instance only if it still points here, so disposing an older instance
-        // cannot detach a newer one.
-        _harmony?.UnpatchSelf(); if (_instance == this) _instance = null;
+        // Unpatches and clears the static instance only if it still points here (or is empty), so
+        // disposing an older instance cannot detach a newer one.
+        if (_instance == this || _instance == null) _harmony?.UnpatchSelf(); if (_instance == this) _instance = null;
     }
     /// <summary>
     /// Clones the hit before Damage runs, so the postfix reads the attacker, total and ranged flag

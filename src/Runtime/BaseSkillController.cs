@@ -112,6 +112,6 @@ namespace AlreLio.Runtime
             // enumerating it would break the loop.
             foreach (var e in new List<StatusEffect>(player.GetSEMan().GetStatusEffects())) if (e is BaseSkillEffect) player.GetSEMan().RemoveStatusEffect(e, false);
         }
-        public void Dispose() { _harmony.UnpatchSelf(); if (_instance == this) _instance = null; ClearEffects(_owner); _host.StopAllCoroutines(); }
+        public void Dispose() { if (_instance == this || _instance == null) _harmony.UnpatchSelf(); if (_instance == this) _instance = null; ClearEffects(_owner); _host.StopAllCoroutines(); }
     }
 }

@@ -56,7 +56,7 @@ internal sealed class SkillCastSequencer:IDisposable
         _motion.Lock(player,windup); SkillCastEvents.PublishStarted(skillId,player,state);
         // A zero windup still locks and publishes before releasing in the same call.
         if(windup<=0){execute();committed();return;}
-        var running=new RunningCast();running.Coroutine=_host.StartCoroutine(ReleaseAfterWindup(running,player,windup,execute,committed));_running.Add(running);
+        var running=new RunningCast();_running.Add(running);running.Coroutine=_host.StartCoroutine(ReleaseAfterWindup(running,player,windup,execute,committed));
     }
     private IEnumerator ReleaseAfterWindup(RunningCast running,Player player,float windup,Action execute,Action committed)
     {

@@ -168,7 +168,7 @@ namespace AlreLio.Runtime
                             &&_skillsById[skillId].Family!="Hunter"
                             &&!(_skillsById[skillId].Family=="Rogue"&&blueprint.Trigger=="attack_knives")
                             &&!(_skillsById[skillId].Family=="Paladin"&&blueprint.Trigger=="attack_mace_secondary")
-                            &&(_skillsById[skillId].Family!="Mage"||blueprint.Trigger!="staff_cast"))played=_assets.PlayAnimation(player,_baseAnimations[skillId]);
+                            &&(_skillsById[skillId].Family!="Mage"||blueprint.Trigger!="staff_cast"))played=_assets.PlayAnimation(player,animation.Value);
                         // Only a cast that actually played starts the repeating trigger below.
                         if(played&&(blueprint.Trigger=="attack_swords_secondary"||skillId=="warrior_berserker.1"||skillId=="mage_warlock.1"||skillId=="mage_sorcerer.1"||skillId=="hunter_ranger.2"||skillId=="rogue_duelist.2"||skillId=="paladin_inquisitor.1"||SecondMageSkillRules.IsChannel(skillId)||skillId== "mage_elementalist.rank3.4"||skillId=="paladin_clericknight.rank2.1"||skillId=="hunter_beastmaster.rank2.2"))
                         {
@@ -554,9 +554,11 @@ namespace AlreLio.Runtime
                 var player=pending.Player;if(!_effectsEnabled.Value||player==null||player.IsDead())continue;
                 var stage=pending.Stage;
                 // Projectile stages use the origin and rotation captured when the message arrived.
-                // Other stages follow the player's transform at the moment they run.
+                // Other stages follow the player's transform at the moment they run. The stage's
+                // Forward and Up offsets are then applied along that rotation.
                 var position=pending.Projectile?pending.Origin:player.transform.position;
                 var rotation=pending.Projectile?pending.Rotation:player.transform.rotation;
+                position+=rotation*new Vector3(0f,stage.Up,stage.Forward);
                 try
                 {
                     // Projectile stages are never parented to the player, so the recipe's Attach
@@ -566,6 +568,8 @@ namespace AlreLio.Runtime
                         pending.Projectile||attach,player==Player.m_localPlayer,pending.Family,out var effect))
                     {
                         if(pending.Projectile)SkillVisualFlight.Launch(effect.Instance,rotation*Vector3.forward,pending.Speed);
+                        // Attaching zeroes the local position, so an attached stage gets its offset here.
+                        if(attach)effect.Instance.transform.localPosition=new Vector3(0f,stage.Up,stage.Forward);
                         if(_live.Count>=MaxLiveEffects)DestroyOldest();
                         _live.Add(new LiveEffect(effect,now+stage.Lifetime));
                     }

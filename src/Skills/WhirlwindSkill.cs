@@ -24,8 +24,8 @@ namespace AlreLio.Skills
 
         protected override bool MeetsRequirement(ClassState state)
         {
-            // Needs both the class and branch names and at least rank 1.
-            return state.Class == "Berserker" && state.Branch == "warrior_berserker" && state.Rank >= 1;
+            // Needs the Warrior family, the berserker branch and at least rank 1.
+            return Metadata.Matches(state) && state.Rank >= 1;
         }
 
         protected override void OnCommitted(Player player, ClassState state)

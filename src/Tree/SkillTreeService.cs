@@ -386,7 +386,8 @@ internal sealed class SkillTreeService
                 var old = ReadUtf8Ledger(previous);
                 lastGood = Model.Validate(old, ledger.PlayerId) ||
                     Model.MigrateLegacy(old, ledger.PlayerId) ||
-                    Model.MigratePrevious(old, ledger.PlayerId);
+                    Model.MigratePrevious(old, ledger.PlayerId) ||
+                    Model.MigrateColumns(old, ledger.PlayerId);
             }
             catch { lastGood = false; }
             // With a null backup name, any existing .bak is kept rather than replaced by an

@@ -391,7 +391,7 @@ namespace AlreLio.Tree
                 TreeNode n;
                 if (!previousNodes.TryGetValue(entry.Key, out n) || entry.Value < 1 || entry.Value > n.MaxRank) return false;
             }
-            if (Spent(data) > data.EarnedPoints) return false;
+            if (new TreeModel(false, true).Spent(data) > data.EarnedPoints) return false;
             // Schema 2 ranks are discarded rather than converted. The earned points stay, so the
             // player can spend them again.
             data.Ranks.Clear(); data.Schema = 4;

@@ -256,7 +256,8 @@ internal sealed class MmoSkillMenu : IDisposable {
         _button = _panel = null; _treeView = null;
     }
     /// <summary>
-    /// UnpatchSelf removes only the patches made under this Harmony id.
+    /// UnpatchSelf removes every patch made under this Harmony id, so it runs only when no newer
+    /// menu is current.
     /// </summary>
-    public void Dispose() { if (_current == this) _current = null; _harmony.UnpatchSelf(); _hud.Dispose(); RemoveObjects(); }
+    public void Dispose() { if (_current == this) _current = null; if (_current == null) _harmony.UnpatchSelf(); _hud.Dispose(); RemoveObjects(); }
 }

@@ -37,9 +37,8 @@ public sealed class SkillBezierLineGraphic : MaskableGraphic {
     }
     private void AddStrip(VertexHelper mesh, float width, Color stripColor) {
         int first = mesh.currentVertCount;
-        // A null Route counts as one curve. An empty Route also gives zero vertices' worth of
-        // segments here, and then count is 0.
-        int curveCount = Route?.Length ?? 1;
+        // A null or empty Route counts as one curve, the single-curve fallback that Point draws.
+        int curveCount = Route != null && Route.Length > 0 ? Route.Length : 1;
         int count = Segments * curveCount;
         Vector2 previous = Point(0f);
         for (int i = 0; i <= count; i++) {

@@ -141,10 +141,10 @@ namespace AlreLio.UI
 
         public void Dispose()
         {
-            // Only clear the static reference if it still points here, so disposing an older
-            // instance never detaches a newer one.
+            // Only clear the static reference and unpatch if it still points here, so disposing an
+            // older instance never detaches a newer one.
             if (ReferenceEquals(_current, this)) _current = null;
-            _harmony.UnpatchSelf();
+            if (_current == null) _harmony.UnpatchSelf();
         }
 
         private static void Bonus(StringBuilder text, string name, float value) { text.AppendLine($"{name}: +{value:0.##}"); }

@@ -91,7 +91,7 @@ namespace AlreLio.UI
                 _keys[i] = Label(_frames[i].transform, font, new Vector2(0f, -44f), new Vector2(82f, 25f), 13);
                 _names[i] = Label(_frames[i].transform, font, new Vector2(0f, 49f), new Vector2(82f, 34f), 10);
                 _tiers[i] = Label(_frames[i].transform, font, new Vector2(22f, 22f), new Vector2(20f, 18f), 12);
-                _assigned[i] = null; _icons[i].sprite = SkillVisualAssets.Menu; _names[i].text = "Unassigned";
+                _assigned[i] = null; _icons[i].sprite = SkillVisualAssets.Menu; _names[i].text = i == 4 ? "Mythic" : "Unassigned";
             }
         }
 

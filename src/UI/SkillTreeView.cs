@@ -347,9 +347,9 @@ namespace AlreLio.UI
             _displayParents.Clear();
             _tierLayers.Clear();
             _skillByNode.Clear();
-            // -1 matches no real tier, forcing SyncTierSections to rebuild and suppressing the
-            // TierRevealed event on this pass.
-            _visibleTier = (AwakeningTier)(-1);
+            // After a class change, -1 matches no real tier and suppresses the TierRevealed event
+            // on this pass. A tier that rises under the same class is still announced.
+            if (_visualClass != (_tree.Data?.Class ?? "")) _visibleTier = (AwakeningTier)(-1);
             _visualClass = "";
             _openSlot = 0;
             _resetPending = false;
@@ -498,8 +498,8 @@ namespace AlreLio.UI
                 var first = _tree.Model.Nodes.FirstOrDefault(node => _nodes.ContainsKey(node.Id));
                 if (first != null) _selected = first.Id;
             }
-            // Fires only on a real increase after the first sync; the -1 set on rebuild keeps a
-            // fresh rebuild from announcing a tier.
+            // Fires only on a real increase after the first sync; the -1 set on a rebuild after a
+            // class change keeps it from announcing a tier.
             if (_visibleTier >= 0 && maxTier > _visibleTier)
                 TierRevealed?.Invoke(maxTier);
             _visibleTier = maxTier;

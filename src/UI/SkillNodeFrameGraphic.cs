@@ -51,7 +51,7 @@ namespace AlreLio.UI {
   /// Outer and inner arrays must have the same length and order; vertices alternate outer and
   /// inner, two triangles per edge.
   /// </summary>
-  static void AddPolygonRing(VertexHelper m,Vector2[] o,Vector2[] inner,Color c){ int start=m.currentVertCount; for(int i=0;i<o.Length;i++){m.AddVert(o[i],c,Vector2.zero);m.AddVert(inner[i],c,Vector2.zero);} for(int i=0;i<o.Length;i++){int a=(i+1)%o.Length;m.AddTriangle(start+i*2,start+a*2,start+i*2+1);m.AddTriangle(start+a*2,start+a*2+1,start+i*2+1);} }
+  static void AddPolygonRing(VertexHelper m,Vector2[] outer,Vector2[] inner,Color c){ int start=m.currentVertCount; for(int i=0;i<outer.Length;i++){m.AddVert(outer[i],c,Vector2.zero);m.AddVert(inner[i],c,Vector2.zero);} for(int i=0;i<outer.Length;i++){int next=(i+1)%outer.Length;m.AddTriangle(start+i*2,start+next*2,start+i*2+1);m.AddTriangle(start+next*2,start+next*2+1,start+i*2+1);} }
   /// <summary>
   /// Four overlapping bars of thickness t form a hollow square of half-size h.
   /// </summary>

@@ -19,14 +19,14 @@ namespace AlreLio.UI
             // Both "view" and "View" are tried because Assembly.GetType is case-sensitive; a type
             // that is absent is skipped, so the list of fields may end up empty and hiding then
             // does nothing.
-            foreach (string name in new[] { "EpicMMOSystem.MyUI", "EpicMMOSystem.view", "EpicMMOSystem.View" })
+            foreach (string typeName in new[] { "EpicMMOSystem.MyUI", "EpicMMOSystem.view", "EpicMMOSystem.View" })
             {
-                Type type = assembly.GetType(name);
+                Type type = assembly.GetType(typeName);
                 if (type == null) continue;
                 // Only the MyUI type is searched for the experience panel fields; the other types
                 // are searched for the HUD fields.
-                string[] names = name.EndsWith("MyUI") ? new[] { "expPanelRoot", "expPanelBackground" } : new[] { "Active", "HUD", "hud" };
-                foreach (string fieldName in names)
+                string[] fieldNames = typeName.EndsWith("MyUI") ? new[] { "expPanelRoot", "expPanelBackground" } : new[] { "Active", "HUD", "hud" };
+                foreach (string fieldName in fieldNames)
                 {
                     var field = type.GetField(fieldName, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
                     // Only fields holding a GameObject or a Component are kept, since either one

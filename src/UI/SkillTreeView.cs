@@ -114,11 +114,11 @@ namespace AlreLio.UI
 
             var tierViewport = new GameObject("TierViewport", typeof(RectTransform), typeof(RectMask2D));
             tierViewport.transform.SetParent(root, false);
-            var reveal = (RectTransform)tierViewport.transform;
-            reveal.anchoredPosition = new Vector2(0f, 60f);
-            reveal.sizeDelta = new Vector2(1780f, 620f);
+            var tierViewportLayout = (RectTransform)tierViewport.transform;
+            tierViewportLayout.anchoredPosition = new Vector2(0f, 60f);
+            tierViewportLayout.sizeDelta = new Vector2(1780f, 620f);
             var selectedContent = new GameObject("SelectedTierContent", typeof(RectTransform));
-            selectedContent.transform.SetParent(reveal, false);
+            selectedContent.transform.SetParent(tierViewportLayout, false);
             _content = (RectTransform)selectedContent.transform;
             _content.pivot = _content.anchorMin = _content.anchorMax = new Vector2(.5f, 1f);
             _content.sizeDelta = new Vector2(1780f, 620f);
@@ -854,12 +854,12 @@ namespace AlreLio.UI
                 if (node.Kind == TreeNodeKind.Active && node.MinimumTier > AwakeningTier.Base)
                     view.Rank.text = node.MinimumTier + "  " + view.Rank.text;
                 view.Rank.color = state;
-                if (_displayParents.TryGetValue(node.Id, out string route)
+                if (_displayParents.TryGetValue(node.Id, out string gate)
                     && _edges.TryGetValue(node.Id + ":@tierpath", out var tierLine))
                 {
                     // The gate link counts as learned only when both the active and its gate have
                     // a rank.
-                    bool learned = rank > 0 && _tree.Data != null && _tree.Model.Rank(_tree.Data, route) > 0;
+                    bool learned = rank > 0 && _tree.Data != null && _tree.Model.Rank(_tree.Data, gate) > 0;
                     tierLine.SetState(learned ? LearnedLinkColor(node.Branch) : FamilyState(.3f), learned ? 2.5f : 1.4f, learned ? 1 : 0);
                 }
                 foreach (string parentId in node.Parents)

@@ -391,7 +391,7 @@ namespace AlreLio.UI
         {
             if (_selectedTier == AwakeningTier.Base) return SkillTreeLayout.ColumnX(branch);
             if (AwakenedClassPaths.All.TryGetValue(_tabClassId, out var path)) branch = path.DisplayColumn(branch);
-            return ((int)branch - 2.5f) * 350f;
+            return ((int)branch - 2.5f) * SkillTreeLayout.ColumnSpacing;
         }
 
         /// <summary>

@@ -175,14 +175,14 @@ namespace AlreLio.Runtime
                             // A player keeps at most one repeating entry, so a new cast replaces
                             // any spin still running.
                             _warriorSpins.RemoveAll(spin=>spin.player==player);
-                            var berserker=skillId=="warrior_berserker.1";var warlock=skillId=="warrior_berserker.rank2.1"||skillId=="hunter_beastmaster.rank2.2"||skillId=="rogue_duelist.rank2.1";
+                            var berserker=skillId=="warrior_berserker.1";var rapidSpin=skillId=="warrior_berserker.rank2.1"||skillId=="hunter_beastmaster.rank2.2"||skillId=="rogue_duelist.rank2.1";
                             // Worked example for warrior_berserker.1 with trigger attack_knives:
                             // interval 0.45 s, first repeat at +0.45 s, end at +1.35 s. That gives
                             // repeats at 0.45 s and 0.9 s, and the 1.35 s tick is removed because
                             // now >= end. Channel skills wait one interval before the first repeat
                             // and run for 2.4 s, except mage_elementalist.rank3.4, which runs for
                             // 6 s.
-                            var channel=SecondMageSkillRules.IsChannel(skillId)||skillId=="mage_elementalist.rank3.4"||skillId=="paladin_clericknight.rank2.1";float interval=skillId=="mage_sorcerer.rank2.1"?.16f:warlock?.3f:trigger=="attack_swords_secondary"?.6f:.45f,first=channel?interval:warlock?.3f:berserker?.45f:.6f;_warriorSpins.Add((player,trigger,Time.time+first,Time.time+(skillId=="mage_elementalist.rank3.4"?6f:warlock||channel?2.4f:berserker?1.35f:1.2f),interval));
+                            var channel=SecondMageSkillRules.IsChannel(skillId)||skillId=="mage_elementalist.rank3.4"||skillId=="paladin_clericknight.rank2.1";float interval=skillId=="mage_sorcerer.rank2.1"?.16f:rapidSpin?.3f:trigger=="attack_swords_secondary"?.6f:.45f,first=channel?interval:rapidSpin?.3f:berserker?.45f:.6f;_warriorSpins.Add((player,trigger,Time.time+first,Time.time+(skillId=="mage_elementalist.rank3.4"?6f:rapidSpin||channel?2.4f:berserker?1.35f:1.2f),interval));
                         }
                     }
                     else

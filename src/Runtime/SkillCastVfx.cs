@@ -288,7 +288,7 @@ namespace AlreLio.Runtime
                 HunterCamouflage.Begin(player);
             var skill=_skillsById[message.SkillId]; bool hunter=skill.Family=="Hunter";
             if(!casting&hunter&&blueprint.Crouch)HunterCamouflage.Begin(player);
-            GameObject createdJavelin=null,createdTrail=null;int crosshair=0,bounceIndex=0,formationIndex=0,homingIndex=0,spawnIndex=0,supportIndex=0,pairIndex=0,mythicIndex=0,secondIndex=0,chainIndex=0,volleyIndex=0,trailIndex=0;
+            GameObject createdJavelin=null,createdProjectile=null;int crosshair=0,bounceIndex=0,formationIndex=0,homingIndex=0,spawnIndex=0,supportIndex=0,pairIndex=0,mythicIndex=0,secondIndex=0,chainIndex=0,volleyIndex=0,trailIndex=0;
             Character sorcererTarget=null;
             // The sorcerer target is chosen once per release and shared by every homing missile
             // layer in the loop. It stays null when no target is found.
@@ -336,10 +336,10 @@ namespace AlreLio.Runtime
                         // prefabs start at the body instead.
                         position=player.transform.position+player.transform.right*((pairIndex++%3-1)*(message.SkillId=="hunter_beastmaster.rank3.4"?2f:.65f));rotation=Quaternion.LookRotation(player.transform.forward);forward=true;if(layer.Prefab=="inquisitor_chain"||layer.Prefab=="beastlord_alpha"||layer.Prefab=="crusader_wave")position=player.transform.position;break;
                     case BaseVisualAnchor.ProjectileTrail:
-                        // A trail needs an Eye layer earlier in the loop to have set createdTrail,
+                        // A trail needs an Eye layer earlier in the loop to have set createdProjectile,
                         // which happens only for four skills. Otherwise the layer is skipped.
-                        if(createdTrail==null)continue;
-                        parent=createdTrail.transform;position=parent.position;rotation=parent.rotation;break;
+                        if(createdProjectile==null)continue;
+                        parent=createdProjectile.transform;position=parent.position;rotation=parent.rotation;break;
                     case BaseVisualAnchor.CrosshairGround:
                         // Each further inquisitor_fire layer is stacked 1.8 m higher than the one
                         // before.
@@ -386,7 +386,7 @@ namespace AlreLio.Runtime
                 {
                     if(layer.Anchor==BaseVisualAnchor.Eye)
                     {
-                        createdTrail=effect.Instance;
+                        createdProjectile=effect.Instance;
                     }
                 }
                 if(layer.Anchor==BaseVisualAnchor.ProjectileTrail)

@@ -30,7 +30,7 @@ internal sealed class HunterCamouflage : MonoBehaviour
         foreach (var skinned in player.GetComponentsInChildren<SkinnedMeshRenderer>(true))
         {
             var original = skinned.sharedMaterials;
-            var previews = new Material[original.Length];
+            var copies = new Material[original.Length];
             active._renderers.Add((skinned, original));
             for (var i = 0; i < original.Length; i++)
             {
@@ -38,15 +38,15 @@ internal sealed class HunterCamouflage : MonoBehaviour
                 var color = original[i].HasProperty("_Color") ? original[i].GetColor("_Color") : Color.white;
                 // Queue 3000 plus alpha blend settings and ZWrite off put the copy in the
                 // transparent pass.
-                var preview = new Material(original[i]) { shader = shader, renderQueue = 3000 };
-                preview.SetFloat("_Mode", 2); preview.SetInt("_SrcBlend", (int)BlendMode.SrcAlpha);
-                preview.SetInt("_DstBlend", (int)BlendMode.OneMinusSrcAlpha); preview.SetInt("_ZWrite", 0);
-                preview.DisableKeyword("_ALPHATEST_ON"); preview.DisableKeyword("_ALPHAPREMULTIPLY_ON");
-                preview.EnableKeyword("_ALPHABLEND_ON"); preview.SetColor("_Color", color);
-                previews[i] = preview;
-                active._materials.Add((preview, color));
+                var copy = new Material(original[i]) { shader = shader, renderQueue = 3000 };
+                copy.SetFloat("_Mode", 2); copy.SetInt("_SrcBlend", (int)BlendMode.SrcAlpha);
+                copy.SetInt("_DstBlend", (int)BlendMode.OneMinusSrcAlpha); copy.SetInt("_ZWrite", 0);
+                copy.DisableKeyword("_ALPHATEST_ON"); copy.DisableKeyword("_ALPHAPREMULTIPLY_ON");
+                copy.EnableKeyword("_ALPHABLEND_ON"); copy.SetColor("_Color", color);
+                copies[i] = copy;
+                active._materials.Add((copy, color));
             }
-            skinned.sharedMaterials = previews;
+            skinned.sharedMaterials = copies;
         }
     }
 

@@ -583,10 +583,10 @@ namespace AlreLio.Runtime
             }
             // Forcing init off stops the copied ZNetView from registering a ZDO during
             // Instantiate. The previous flag value is restored even if Instantiate throws.
-            bool disableZNetViewInit=ZNetView.m_forceDisableInit; ZNetView.m_forceDisableInit=true;
+            bool previousForceDisableInit=ZNetView.m_forceDisableInit; ZNetView.m_forceDisableInit=true;
             GameObject template;
             try { template=UnityEngine.Object.Instantiate(cached.Prefab,_templateRoot.transform); }
-            finally { ZNetView.m_forceDisableInit=disableZNetViewInit; }
+            finally { ZNetView.m_forceDisableInit=previousForceDisableInit; }
             template.SetActive(false);
             // ZSyncTransform components are removed before the ZNetView they work with. Removing
             // the view first could leave them acting on a missing view.

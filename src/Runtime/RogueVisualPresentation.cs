@@ -65,8 +65,8 @@ namespace AlreLio.Runtime
             instance._started = Time.time;
             // The first melee target within 3.5 m and 55 degrees, if any, sets the lunge
             // direction; otherwise the player's facing is used.
-            List<Character> character = BaseSkillCombat.MeleeTargets(player, 3.5f, 55f);
-            if (character.Count > 0) instance._target = character[0].transform;
+            List<Character> targets = BaseSkillCombat.MeleeTargets(player, 3.5f, 55f);
+            if (targets.Count > 0) instance._target = targets[0].transform;
         }
         private void LateUpdate()
         {
@@ -77,10 +77,10 @@ namespace AlreLio.Runtime
             if (t >= 1f) { Destroy(this); return; }
             Vector3 away = _target == null ? _player.transform.forward : _target.position - _player.transform.position;
             away.y = 0f;
-            Vector3 local = (away.normalized * 0.5f + Vector3.up * 0.35f) * Mathf.Sin(t * Mathf.PI);
+            Vector3 offset = (away.normalized * 0.5f + Vector3.up * 0.35f) * Mathf.Sin(t * Mathf.PI);
             // The offset is worked out in world space and converted into the parent's space, so
             // parent rotation and scale are honoured.
-            _visual.localPosition = _originalPosition + _visual.parent.InverseTransformVector(local);
+            _visual.localPosition = _originalPosition + _visual.parent.InverseTransformVector(offset);
         }
         /// <summary>
         /// Restores the visual's position whenever the component is destroyed or disabled, so no

@@ -10,10 +10,10 @@ internal static class MythicHunterPresentation
 {
     public static void Present(GameObject instance, string key)
     {
-        var purple = new Color(.35f, .8f, .15f, .8f);
-        var white = new Color(.65f, 1f, .8f, .45f);
+        var green = new Color(.35f, .8f, .15f, .8f);
+        var paleGreen = new Color(.65f, 1f, .8f, .45f);
         var blue = new Color(.85f, .95f, 1f, .9f);
-        var color = key.StartsWith("windrunner_") ? purple : key.StartsWith("primalking_") ? white : blue;
+        var color = key.StartsWith("windrunner_") ? green : key.StartsWith("primalking_") ? paleGreen : blue;
         if (key == "windrunner_barrage")
         {
             HunterBorderTrail.Prepare(instance, color);

@@ -129,7 +129,7 @@ internal sealed class MythicWarriorPresentation : MonoBehaviour {
         if (_spin) transform.localRotation = Quaternion.Euler(0f, age * 120f, 0f);
         // Pulses particle brightness between 0.6 and 1.0, about 1.3 times a second.
         float power = 0.6f + 0.4f * Mathf.Abs(Mathf.Sin(age * 4f));
-        foreach (var effect in _particles) if (effect != null) { var main = effect.main; main.startColor = (ParticleSystem.MinMaxGradient)SkillVfxFamilyTint.ResolveColor(gameObject, new Color(power, power * 0.7f, 0.12f, 0.6f)); }
+        foreach (var effect in _particles) if (effect != null) { var main = effect.main; main.startColor = SkillVfxFamilyTint.ResolveColor(gameObject, new Color(power, power * 0.7f, 0.12f, 0.6f)); }
     }
     /// <summary>
     /// Takes back the last offset if the shake ends midway.

@@ -180,7 +180,7 @@ internal sealed class PaladinRushPresentation : MonoBehaviour {
         var component = instance.AddComponent<PaladinRushPresentation>(); component._player = player; component._start = start; component._end = end; component._started = Time.time;
         // Vertical height is dropped so the side vector stays level; if start and end share x and
         // z, the side offset is zero.
-        var countered = end - start; countered.y = 0f; component._side = Vector3.Cross(Vector3.up, countered.normalized) * 0.15f;
+        var direction = end - start; direction.y = 0f; component._side = Vector3.Cross(Vector3.up, direction.normalized) * 0.15f;
         // Detached from its parent so the trail moves in world space, free of the player's
         // transform.
         instance.transform.SetParent(null, true); instance.transform.position = start;

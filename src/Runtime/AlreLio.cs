@@ -295,14 +295,13 @@ internal sealed class PassiveCombatHooks : IDisposable {
         if (!_classes.TryRead(player, out var state) || (state.Family != "Warrior" && state.Family != "Paladin")
             || !BaseSkillCombat.Hostile(player, attacker) || UnityEngine.Random.value > _reflectChance.Value) return;
         _tree.NoteCombat();
-        Player self = player;
         var hit = new HitData { m_blockable = false, m_dodgeable = false };
         // The fraction is limited to 0 to 1 by its config range; 50 incoming at the default 0.20
         // reflects 10 raw damage.
         hit.m_damage.m_damage = incoming * _reflectFraction.Value;
         hit.m_point = attacker.GetCenterPoint();
-        hit.m_dir = (attacker.transform.position - self.transform.position).normalized;
-        hit.SetAttacker(self);
+        hit.m_dir = (attacker.transform.position - player.transform.position).normalized;
+        hit.SetAttacker(player);
         ApplyProc(attacker, hit, 1f);
     }
     private System.Collections.IEnumerator EtherealVolley(Player player, Character target, HitData original) {

@@ -51,7 +51,7 @@ namespace AlreLio.Runtime
         {
             // Example: 100 damage against 30 capacity leaves capacity 0 and returns 0.7; no damage
             // or no capacity returns 1.
-            if (totalDamage <= 0f || capacity <= 0f) return 1f; var absorbed = (float)Math.Min(totalDamage, capacity);
+            if (totalDamage <= 0f || capacity <= 0f) return 1f; var absorbed = Math.Min(totalDamage, capacity);
             capacity -= absorbed; return (totalDamage - absorbed) / totalDamage;
         }
     }

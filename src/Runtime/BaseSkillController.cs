@@ -48,7 +48,7 @@ namespace AlreLio.Runtime
             // The instance is published before patching because the prefix reads _instance. If
             // patching fails, Dispose unpatches, clears it and rethrows.
             _harmony = new Harmony("com.obvinia.valheim.epicskillsystem.base-input"); _instance = this;
-            try { MethodInfo s = AccessTools.Method(typeof(Humanoid), "StartAttack", new[] { typeof(Character), typeof(bool) }); if (s == null) throw new MissingMethodException("Humanoid.StartAttack(Character,bool)"); _harmony.Patch(s, prefix: new HarmonyMethod(typeof(BaseSkillController), nameof(BeforeWeaponAttack))); }
+            try { MethodInfo method = AccessTools.Method(typeof(Humanoid), "StartAttack", new[] { typeof(Character), typeof(bool) }); if (method == null) throw new MissingMethodException("Humanoid.StartAttack(Character,bool)"); _harmony.Patch(method, prefix: new HarmonyMethod(typeof(BaseSkillController), nameof(BeforeWeaponAttack))); }
             catch { Dispose(); throw; }
         }
         /// <summary>
@@ -59,8 +59,8 @@ namespace AlreLio.Runtime
         public string BindingLabel(int slot)
         {
             if (slot == 5) return _ultimate.Value.ToString();
-            string suffix = slot > 2 ? "Blocking + " : "";
-            return suffix + (slot == 1 || slot == 3 ? _first.Value : _second.Value).ToString().Replace("Mouse4", "Mouse 5").Replace("Mouse3", "Mouse 4");
+            string prefix = slot > 2 ? "Blocking + " : "";
+            return prefix + (slot == 1 || slot == 3 ? _first.Value : _second.Value).ToString().Replace("Mouse4", "Mouse 5").Replace("Mouse3", "Mouse 4");
         }
         public ActiveSkill AssignedSkill(int slot)
         {

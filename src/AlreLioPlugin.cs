@@ -1,8 +1,8 @@
 using System; using System.Collections.Generic; using System.Linq; using System.IO; using BepInEx; using BepInEx.Configuration; using BepInEx.Bootstrap; using HarmonyLib; using UnityEngine; using Jotunn.Managers;
 using AlreLio.Compatibility; using AlreLio.Quests; using AlreLio.Runtime; using AlreLio.Skills; using AlreLio.Tree; using AlreLio.UI;
 namespace AlreLio {
-[BepInPlugin(ModGuid,ModName,ModVersion)] [BepInDependency("com.mikesmithdev.valheim.betterui", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("com.obvinia.valheim.epicclasssystem",BepInDependency.DependencyFlags.HardDependency)]
+[BepInPlugin(ModGuid,ModName,ModVersion)] [BepInDependency(BetterUiCompatibility.PluginGuid, BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(ClassModGuid,BepInDependency.DependencyFlags.HardDependency)]
 [BepInDependency(WackyModGuid,BepInDependency.DependencyFlags.HardDependency)] [BepInDependency("com.jotunn.jotunn",BepInDependency.DependencyFlags.HardDependency)]
 public sealed class AlreLioPlugin:BaseUnityPlugin { private static AlreLioPlugin Instance; public const string ModGuid="com.obvinia.valheim.epicskillsystem",ModName="AlreLio",ModVersion="0.0.33",ClassModGuid="com.obvinia.valheim.epicclasssystem",WackyModGuid="WackyMole.EpicMMOSystem"; private readonly SkillRegistry _registry=new SkillRegistry(); private IClassStateProvider _classes; private bool _ready;
 private MmoSkillMenu _skillMenu; private BaseSkillController _controller; private SkillTreeService _tree; private TreeStatHooks _treeStats; private TreeYieldHooks _yield; private SkillEffectsCompendium _compendium; private SkillHud _hud; private SkillCastVfx _vfx; private VanillaAssetCache _vanillaAssets; private CustomVfxRegistry _customVfx; private SkillPresentationNetwork _presentationNetwork; private SkillMotionLock _motionLock; private SkillCastSequencer _sequencer; private SkillLoadoutService _loadout; private PassiveCombatHooks _passives; private MythicQuestPiece _mythicQuestNpc;

@@ -73,17 +73,17 @@ namespace AlreLio.Skills
             if (!MeetsRequirement(state)) { reason = "Class, branch or awakening requirement not met."; return false; }
             if (UnlockCheck != null && !UnlockCheck()) { reason = "Unlock this active skill in the skill tree first."; return false; }
 
-            long id = player.GetPlayerID();
+            long playerId = player.GetPlayerID();
             double now = Time.realtimeSinceStartupAsDouble;
-            if (_readyAt.TryGetValue(id, out double readyAt) && now < readyAt)
+            if (_readyAt.TryGetValue(playerId, out double readyAt) && now < readyAt)
             { reason = $"{Id}: {readyAt - now:0.0}s cooldown."; return false; }
 
             // The cost scales are applied after the config values, and the results are checked
             // below so NaN or infinite values are rejected.
             float stamina = StaminaCost.Value * (StaminaCostScale?.Invoke() ?? 1f);
             float eitr = EitrCost.Value * (EitrCostScale?.Invoke() ?? 1f);
-            float readyTime = Cooldown.Value;
-            if (!SkillRules.ValidNumber(stamina) || !SkillRules.ValidNumber(eitr) || !SkillRules.ValidNumber(readyTime))
+            float cooldown = Cooldown.Value;
+            if (!SkillRules.ValidNumber(stamina) || !SkillRules.ValidNumber(eitr) || !SkillRules.ValidNumber(cooldown))
             { reason = "Invalid skill configuration."; return false; }
             // Resources are checked before TryPrepare, but spent only after preparing and
             // consuming items succeed, so a failed preparation costs nothing.
@@ -95,7 +95,7 @@ namespace AlreLio.Skills
             if (eitr > 0f) player.UseEitr(eitr);
             // The cooldown starts when the cast is paid for, before execute runs, so a
             // CommitSequence that runs later cannot be cast twice.
-            _readyAt[id] = now + readyTime;
+            _readyAt[playerId] = now + cooldown;
             Action commit = () => OnCommitted(player, state);
             // When CommitSequence is set, it decides when execute and commit run; otherwise both
             // run right away, in that order.

@@ -193,7 +193,7 @@ namespace AlreLio.Skills
                 var temporaryInvincibility = ScriptableObject.CreateInstance<AegisInvincibleEffect>();
                 temporaryInvincibility.name = "HESS_AegisInvincible";
                 temporaryInvincibility.m_name = "Invincible";
-                temporaryInvincibility.m_ttl = 6f;
+                temporaryInvincibility.m_ttl = MythicWarriorSkillRules.Duration;
                 try
                 {
                     player.GetSEMan().RemoveStatusEffect(temporaryInvincibility.NameHash());

@@ -26,8 +26,8 @@ internal sealed class SkillTreeService
     readonly IClassStateProvider _classes;
     readonly ManualLogSource _log;
     readonly ConfigEntry<int> _pointsPerLevel;
-    readonly MethodInfo _instance;
-    readonly MethodInfo _level;
+    readonly MethodInfo _getInstance;
+    readonly MethodInfo _getLevel;
     readonly string _directory;
     /// <summary>
     /// _lastCombat starts at -100 so that CanEdit's 10-second combat window is already open at
@@ -63,11 +63,11 @@ internal sealed class SkillTreeService
         // The level API is bound by reflection, and its shape is checked once here. An
         // incompatible MMO assembly then fails at construction instead of at each poll.
         var type = mmo.GetType("EpicMMOSystem.LevelSystem", true);
-        _instance = type.GetMethod("get_Instance", BindingFlags.Public | BindingFlags.Static, null, Type.EmptyTypes, null) ??
+        _getInstance = type.GetMethod("get_Instance", BindingFlags.Public | BindingFlags.Static, null, Type.EmptyTypes, null) ??
                     throw new MissingMethodException(type.FullName, "get_Instance");
-        _level = type.GetMethod("getLevel", BindingFlags.Public | BindingFlags.Instance, null, Type.EmptyTypes, null) ??
+        _getLevel = type.GetMethod("getLevel", BindingFlags.Public | BindingFlags.Instance, null, Type.EmptyTypes, null) ??
                  throw new MissingMethodException(type.FullName, "getLevel");
-        if (_instance.ReturnType != type || _level.ReturnType != typeof(int))
+        if (_getInstance.ReturnType != type || _getLevel.ReturnType != typeof(int))
             throw new InvalidOperationException("Unsupported MMO level API.");
         _directory = Path.Combine(Paths.ConfigPath, "AlreLio", "characters");
     }
@@ -78,9 +78,9 @@ internal sealed class SkillTreeService
         // Only the local player is read, because the MMO level singleton describes the local
         // character.
         if (player == null || player != Player.m_localPlayer) return false;
-        var instance = _instance.Invoke(null, null);
+        var instance = _getInstance.Invoke(null, null);
         if (instance == null) return false;
-        level = (int)_level.Invoke(instance, null);
+        level = (int)_getLevel.Invoke(instance, null);
         // Levels outside 1..999 are treated as unreadable. Tick applies the same range.
         return level >= 1 && level <= 999;
     }
@@ -179,8 +179,8 @@ internal sealed class SkillTreeService
                 Owner = player; Family = current.Family; Branch = current.Branch;
             }
             else ledger = Data.Copy();
-            var mmo = _instance.Invoke(null, null);
-            var level = (int)_level.Invoke(mmo, null);
+            var mmo = _getInstance.Invoke(null, null);
+            var level = (int)_getLevel.Invoke(mmo, null);
             if (level is < 1 or > 999) { Status = "Waiting for valid MMO level."; return; }
             // Promotion is checked before SetClass rewrites ledger.Class. It only selects the log
             // message.

@@ -66,32 +66,32 @@ namespace AlreLio.UI
             // Before a class is chosen the tree has no data to report, so only the prompt and
             // status are shown.
             if (!_tree.Ready) return "Select a class at the Obvinia Class Altar.\n" + _tree.Status;
-            var b = _tree.Bonuses;
+            var bonuses = _tree.Bonuses;
             var text = new StringBuilder();
             text.AppendLine($"Class: {_tree.Data.Class}\nAwakening: {_tree.CurrentTier}\nMMO level: {_tree.Level}\nAvailable points: {_tree.Model.Available(_tree.Data)}\n");
             text.AppendLine("SKILL TREE BONUSES");
-            Bonus(text, "Maximum health", b.Health); Bonus(text, "Maximum stamina", b.Stamina);
-            Bonus(text, "Maximum eitr", b.Eitr); Bonus(text, "Armor", b.Armor); Bonus(text, "Carry weight", b.Carry);
-            Percent(text, "Physical class-path damage", b.PhysicalDamage);
-            Percent(text, "Thorns damage reflection", b.Thorns);
-            Percent(text, "Block stamina cost reduction", b.BlockCostReduction);
-            Percent(text, "Class-appropriate attack damage", b.Damage);
-            Percent(text, "Elemental/blood magic damage", b.MagicDamage);
-            Percent(text, "Movement speed", b.MoveSpeed);
-            Percent(text, "Gathering skill experience", b.LifeExperience);
-            Percent(text, "Woodcutting/mining damage", b.GatheringDamage);
-            Percent(text, "Wood yield", b.WoodYield);
-            Percent(text, "Ore yield", b.OreYield);
-            Percent(text, "Harvest yield", b.HarvestYield);
-            Percent(text, "Health regeneration", b.HealthRegen);
-            Percent(text, "Stamina regeneration", b.StaminaRegen);
-            Percent(text, "Eitr regeneration", b.EitrRegen);
+            Bonus(text, "Maximum health", bonuses.Health); Bonus(text, "Maximum stamina", bonuses.Stamina);
+            Bonus(text, "Maximum eitr", bonuses.Eitr); Bonus(text, "Armor", bonuses.Armor); Bonus(text, "Carry weight", bonuses.Carry);
+            Percent(text, "Physical class-path damage", bonuses.PhysicalDamage);
+            Percent(text, "Thorns damage reflection", bonuses.Thorns);
+            Percent(text, "Block stamina cost reduction", bonuses.BlockCostReduction);
+            Percent(text, "Class-appropriate attack damage", bonuses.Damage);
+            Percent(text, "Elemental/blood magic damage", bonuses.MagicDamage);
+            Percent(text, "Movement speed", bonuses.MoveSpeed);
+            Percent(text, "Gathering skill experience", bonuses.LifeExperience);
+            Percent(text, "Woodcutting/mining damage", bonuses.GatheringDamage);
+            Percent(text, "Wood yield", bonuses.WoodYield);
+            Percent(text, "Ore yield", bonuses.OreYield);
+            Percent(text, "Harvest yield", bonuses.HarvestYield);
+            Percent(text, "Health regeneration", bonuses.HealthRegen);
+            Percent(text, "Stamina regeneration", bonuses.StaminaRegen);
+            Percent(text, "Eitr regeneration", bonuses.EitrRegen);
             // Reduction entries are printed with a minus sign; the stored value is a positive
             // fraction, e.g. 0.15 shows as -15%.
-            Percent(text, "Attack stamina cost", b.AttackCostReduction, true);
-            Percent(text, "Eitr cost", b.EitrCostReduction, true);
-            Percent(text, "Running stamina drain", b.RunCostReduction, true);
-            Percent(text, "Fall damage", b.FallReduction, true);
+            Percent(text, "Attack stamina cost", bonuses.AttackCostReduction, true);
+            Percent(text, "Eitr cost", bonuses.EitrCostReduction, true);
+            Percent(text, "Running stamina drain", bonuses.RunCostReduction, true);
+            Percent(text, "Fall damage", bonuses.FallReduction, true);
             text.AppendLine("\nLEARNED ACTIVE SKILLS");
             bool any = false;
             // Slots 1 to 5 match the hotkey bar; empty or still-locked slots are skipped.

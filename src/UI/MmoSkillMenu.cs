@@ -165,7 +165,7 @@ internal sealed class MmoSkillMenu : IDisposable {
         vignette.transform.SetParent(_panel.transform, false);
         var vignetteRect = (RectTransform)vignette.transform;
         vignetteRect.anchorMin = Vector2.zero; vignetteRect.anchorMax = Vector2.one; vignetteRect.offsetMin = vignetteRect.offsetMax = Vector2.zero;
-        ((Graphic)vignette.GetComponent<TreeVignetteGraphic>()).raycastTarget = false;
+        vignette.GetComponent<TreeVignetteGraphic>().raycastTarget = false;
 
         Text source = root.GetComponentInChildren<Text>(true);
         Font font = source != null && source.font != null ? source.font : Resources.GetBuiltinResource<Font>("Arial.ttf");

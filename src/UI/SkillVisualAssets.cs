@@ -171,7 +171,7 @@ public sealed class TreeNodeGraphic:MaskableGraphic
         mesh.AddVert(Vector3.zero,color,Vector2.zero);
         // The first vertex starts at PI/2 so one point faces straight up; rim vertices are 75% as
         // bright as the centre.
-        for(int i=0;i<sides;i++){float angle=Mathf.PI/2f+i*Mathf.PI*2f/sides;float r=radius;Color c=color;c.r*=.75f;c.g*=.75f;c.b*=.75f;mesh.AddVert(new Vector3(Mathf.Cos(angle)*r,Mathf.Sin(angle)*r),c,Vector2.zero);}
+        for(int i=0;i<sides;i++){float angle=Mathf.PI/2f+i*Mathf.PI*2f/sides;Color c=color;c.r*=.75f;c.g*=.75f;c.b*=.75f;mesh.AddVert(new Vector3(Mathf.Cos(angle)*radius,Mathf.Sin(angle)*radius),c,Vector2.zero);}
         for(int i=0;i<sides;i++)mesh.AddTriangle(0,i+1,((i+1)%sides)+1);
     }
 }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using AlreLio.Combat;
+using AlreLio.Skills;
 using UnityEngine;
 
 namespace AlreLio.Runtime;
@@ -32,9 +33,9 @@ internal sealed class MageVoidCollapseEffect : MonoBehaviour
         effect._hit = hit.Clone();
         effect._center = center;
         effect._radius = radius;
-        effect._until = Time.time + 6f;
+        effect._until = Time.time + MythicMageSkillRules.Duration;
         effect._nextPulse = Time.time;
-        Destroy(instance, 6f);
+        Destroy(instance, MythicMageSkillRules.Duration);
     }
 
     private void FixedUpdate()

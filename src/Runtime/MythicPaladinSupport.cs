@@ -23,10 +23,10 @@ internal sealed class MythicPaladinSupport : MonoBehaviour
         {
             // Only players within 7 m get the ward, and two players who both have PvP on are
             // excluded unless they are the same player.
-            if (Vector3.Distance(caster.transform.position, player.transform.position) > 7f) return;
+            if (Vector3.Distance(caster.transform.position, player.transform.position) > MythicPaladinSkillRules.AllyRadius) return;
             if (caster != player && caster.IsPVPEnabled() && player.IsPVPEnabled()) return;
             var effect = ScriptableObject.CreateInstance<AegisInvincibleEffect>();
-            effect.name = "HESS_HeavenlyBastion"; effect.m_name = "HeavenlyBastion"; effect.m_ttl = 6f;
+            effect.name = "HESS_HeavenlyBastion"; effect.m_name = "HeavenlyBastion"; effect.m_ttl = MythicPaladinSkillRules.Duration;
             try
             {
                 // Removing first refreshes the 6 s duration instead of stacking.
@@ -45,7 +45,7 @@ internal sealed class MythicPaladinSupport : MonoBehaviour
             }
             // Recasting extends the window to six seconds from now without resetting the pulse
             // schedule.
-            support._until = Time.time + 6f;
+            support._until = Time.time + MythicPaladinSkillRules.Duration;
         }
     }
 

@@ -1,4 +1,5 @@
 using AlreLio.Combat;
+using AlreLio.Skills;
 
 namespace AlreLio.Runtime;
 
@@ -25,11 +26,11 @@ internal sealed class WarriorDomainEffect : MonoBehaviour
         domain._hit = hit.Clone();
         domain._center = player.transform.position;
         domain._radius = radius;
-        domain._until = Time.time + 6.0f;
+        domain._until = Time.time + MythicWarriorSkillRules.Duration;
         domain._nextPulse = Time.time;
         domain._captured.AddRange(BaseSkillCombat.MeleeTargets(player, radius, 180.0f));
         // The 6 s destroy matches _until, so the domain ends even if FixedUpdate stops running.
-        Destroy(holder, 6.0f);
+        Destroy(holder, MythicWarriorSkillRules.Duration);
     }
 
     private void FixedUpdate()

@@ -1,4 +1,4 @@
-using System. Collections. Generic;using UnityEngine; namespace AlreLio.Runtime {
+using System.Collections.Generic;using UnityEngine; namespace AlreLio.Runtime {
  /// <summary>
  /// Keys starting with saint_ plus the two justicar bursts get the pale colour; all others gold.
  /// </summary>

@@ -328,8 +328,8 @@ namespace AlreLio.Skills
 
         /// <summary>
         /// Each skill must bind to an Active tree node with MaxRank 1, sitting in the column for
-        /// its role and tier. Defense maps to Survival, Utility to Utility, and everything else
-        /// (attacks and ultimates) to Offense.
+        /// its role and tier. Defense maps to Defense, Utility to Agility, and everything else
+        /// (attacks and ultimates) to Attack.
         /// </summary>
         public void ValidateTreeBindings(TreeModel model)
         {

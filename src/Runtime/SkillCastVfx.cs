@@ -75,7 +75,7 @@ namespace AlreLio.Runtime
         /// </summary>
         private readonly List<PendingStage> _pending=new List<PendingStage>(MaxPendingStages);
         private readonly List<LiveEffect> _live=new List<LiveEffect>(MaxLiveEffects);
-        private readonly List<(Player player,string trigger,float next,float end,float interval)> _warriorSpins=new List<(Player,string,float,float,float)>();
+        private readonly List<(Player player,string trigger,float next,float end,float interval)> _repeatingTriggers=new List<(Player,string,float,float,float)>();
         private readonly Dictionary<string,VanillaAssetCache.Animation> _baseAnimations=new Dictionary<string,VanillaAssetCache.Animation>(StringComparer.Ordinal);
         private readonly Dictionary<string,BaseVisualBlueprint> _baseBlueprints=new Dictionary<string,BaseVisualBlueprint>(StringComparer.Ordinal);
         private readonly Dictionary<(Player,string),Vector3> _castStarts=new Dictionary<(Player,string),Vector3>();
@@ -174,7 +174,7 @@ namespace AlreLio.Runtime
                         {
                             // A player keeps at most one repeating entry, so a new cast replaces
                             // any spin still running.
-                            _warriorSpins.RemoveAll(spin=>spin.player==player);
+                            _repeatingTriggers.RemoveAll(spin=>spin.player==player);
                             var berserker=skillId=="warrior_berserker.1";var rapidSpin=skillId=="warrior_berserker.rank2.1"||skillId=="hunter_beastmaster.rank2.2"||skillId=="rogue_duelist.rank2.1";
                             // Worked example for warrior_berserker.1 with trigger attack_knives:
                             // interval 0.45 s, first repeat at +0.45 s, end at +1.35 s. That gives
@@ -182,7 +182,7 @@ namespace AlreLio.Runtime
                             // now >= end. Channel skills wait one interval before the first repeat
                             // and run for 2.4 s, except mage_elementalist.rank3.4, which runs for
                             // 6 s.
-                            var channel=SecondMageSkillRules.IsChannel(skillId)||skillId=="mage_elementalist.rank3.4"||skillId=="paladin_clericknight.rank2.1";float interval=skillId=="mage_sorcerer.rank2.1"?.16f:rapidSpin?.3f:trigger=="attack_swords_secondary"?.6f:.45f,first=channel?interval:rapidSpin?.3f:berserker?.45f:.6f;_warriorSpins.Add((player,trigger,Time.time+first,Time.time+(skillId=="mage_elementalist.rank3.4"?6f:rapidSpin||channel?2.4f:berserker?1.35f:1.2f),interval));
+                            var channel=SecondMageSkillRules.IsChannel(skillId)||skillId=="mage_elementalist.rank3.4"||skillId=="paladin_clericknight.rank2.1";float interval=skillId=="mage_sorcerer.rank2.1"?.16f:rapidSpin?.3f:trigger=="attack_swords_secondary"?.6f:.45f,first=channel?interval:rapidSpin?.3f:berserker?.45f:.6f;_repeatingTriggers.Add((player,trigger,Time.time+first,Time.time+(skillId=="mage_elementalist.rank3.4"?6f:rapidSpin||channel?2.4f:berserker?1.35f:1.2f),interval));
                         }
                     }
                     else
@@ -287,7 +287,7 @@ namespace AlreLio.Runtime
             if(!casting&&message.SkillId=="rogue_duelist.rank3.4")
                 HunterCamouflage.Begin(player);
             var skill=_skillsById[message.SkillId]; bool hunter=skill.Family=="Hunter";
-            if(!casting&hunter&&blueprint.Crouch)HunterCamouflage.Begin(player);
+            if(!casting&&hunter&&blueprint.Crouch)HunterCamouflage.Begin(player);
             GameObject createdJavelin=null,createdProjectile=null;int crosshair=0,bounceIndex=0,formationIndex=0,homingIndex=0,spawnIndex=0,supportIndex=0,pairIndex=0,mythicIndex=0,secondIndex=0,chainIndex=0,volleyIndex=0,trailIndex=0;
             Character sorcererTarget=null;
             // The sorcerer target is chosen once per release and shared by every homing missile
@@ -538,12 +538,12 @@ namespace AlreLio.Runtime
             // Each spin fires its trigger again every interval until its end time. It is dropped
             // early when animations are turned off, or when the player is gone, dead or
             // teleporting.
-            for(int i=_warriorSpins.Count-1;i>=0;i--)
+            for(int i=_repeatingTriggers.Count-1;i>=0;i--)
             {
-                var spin=_warriorSpins[i];
-                if(!_animationsEnabled.Value||spin.player==null||spin.player.IsDead()||spin.player.IsTeleporting()||now>=spin.end){_warriorSpins.RemoveAt(i);continue;}
+                var spin=_repeatingTriggers[i];
+                if(!_animationsEnabled.Value||spin.player==null||spin.player.IsDead()||spin.player.IsTeleporting()||now>=spin.end){_repeatingTriggers.RemoveAt(i);continue;}
                 if(now<spin.next)continue;_assets.PlayTrigger(spin.player,spin.trigger);
-                _warriorSpins[i]=(spin.player,spin.trigger,now+spin.interval,spin.end,spin.interval);
+                _repeatingTriggers[i]=(spin.player,spin.trigger,now+spin.interval,spin.end,spin.interval);
             }
             // The loop walks backwards so RemoveAt(i) does not skip entries. A due stage is
             // removed before the enabled and dead checks, so it is used up even when it spawns
@@ -602,7 +602,7 @@ namespace AlreLio.Runtime
         {
             // Handlers are removed first, so no new work is queued while the lists are cleared and
             // live effects are destroyed.
-            SkillCastEvents.Started-=OnStarted;SkillCastEvents.Cast-=OnCast;SkillCastEvents.Impact-=OnImpact;_network.Received-=OnNetworkPresentation;_pending.Clear();_castStarts.Clear();_warriorSpins.Clear();foreach(var live in _live)if(live.Instance!=null)_assets.DestroyEffect(live.Effect);_live.Clear();
+            SkillCastEvents.Started-=OnStarted;SkillCastEvents.Cast-=OnCast;SkillCastEvents.Impact-=OnImpact;_network.Received-=OnNetworkPresentation;_pending.Clear();_castStarts.Clear();_repeatingTriggers.Clear();foreach(var live in _live)if(live.Instance!=null)_assets.DestroyEffect(live.Effect);_live.Clear();
         }
     }
 }

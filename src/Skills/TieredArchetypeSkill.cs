@@ -86,7 +86,7 @@ namespace AlreLio.Skills
                 {
                     // Only these two projectile skills publish an impact point; the rest pass a
                     // null callback.
-                    Combat.BaseSkillCombat.RangedShot(player, hit, range, Id == "hunter_ranger.rank2.1" || Id == "paladin_inquisitor.rank2.1" ? point => SkillCastEvents.PublishImpact(Id, player, point) : (Action<Vector3>)null);
+                    Combat.BaseSkillCombat.RangedShot(player, hit, range, Id == "hunter_ranger.rank2.1" || Id == "paladin_inquisitor.rank2.1" ? point => SkillCastEvents.PublishImpact(Id, player, point) : null);
                 }
                 else if (Id == "mage_warlock.rank3.4")
                 {
